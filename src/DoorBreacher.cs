@@ -406,7 +406,7 @@ namespace REPO.Him
             }
 
             Vector3 point = door.Body != null ? door.Body.worldCenterOfMass : Position;
-            HimAudio.PlayAll(point, reveal: true, pitch: 1.5f, volume: 0.55f, radius: TeaseSpeedDeg);
+            HimAudio.PlayAll(point, impact: true, pitch: 1.5f, volume: 0.55f, range: TeaseSpeedDeg);
 
             yield return RipOff(door, "the reveal", true);
         }

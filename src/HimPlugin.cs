@@ -145,8 +145,8 @@ public class HimPlugin : BaseUnityPlugin
     }
 
     /// <summary>
-    /// Expects [viewId int, duration int, radius float]. Short or non-array payloads are dropped.
-    /// Other element types make the casts throw.
+    /// Expects [hidden view id int, copied view id int, limit float]. Short or non-array payloads
+    /// are dropped. Other element types make the casts throw.
     /// </summary>
     private static void OnInfectReceived(ExitGames.Client.Photon.EventData eventData)
     {
@@ -156,9 +156,9 @@ public class HimPlugin : BaseUnityPlugin
         }
 
         InfectionDirector.ApplyInfection(
-            viewId: (int)data[0],
-            durationSeconds: (int)data[1],
-            radius: (float)data[2]);
+            hideViewId: (int)data[0],
+            copyViewId: (int)data[1],
+            triggerLimit: (float)data[2]);
     }
 
     private static void OnCureReceived(ExitGames.Client.Photon.EventData eventData)
@@ -193,7 +193,7 @@ public class HimPlugin : BaseUnityPlugin
         HuntDirector.HostSpawn(
             position: (Vector3)data[0],
             rotation: (Quaternion)data[1],
-            triggerViewId: (int)data[2]);
+            targetViewId: (int)data[2]);
     }
 
     private static void OnGrabReceived(ExitGames.Client.Photon.EventData eventData)
@@ -203,12 +203,12 @@ public class HimPlugin : BaseUnityPlugin
             return;
         }
 
-        UpscreamEnhancer.ApplyGrabVisual(viewId: (int)data[0], grabbed: (bool)data[1]);
+        UpscreamEnhancer.ApplyGrabVisual(victimViewId: (int)data[0], holding: (bool)data[1]);
     }
 
     private static void OnSoundReceived(ExitGames.Client.Photon.EventData eventData)
     {
-        // Expects [position, soft, duration, volume, hearing range].
+        // Expects [position, impact, volume, pitch, range].
         if (eventData.CustomData is not object[] data || data.Length < 5)
         {
             return;
@@ -216,10 +216,10 @@ public class HimPlugin : BaseUnityPlugin
 
         HimAudio.PlayAt(
             position: (Vector3)data[0],
-            soft: (bool)data[1],
-            duration: (float)data[2],
-            volume: (float)data[3],
-            maxHearingRange: (float)data[4]);
+            impact: (bool)data[1],
+            volume: (float)data[2],
+            pitch: (float)data[3],
+            range: (float)data[4]);
     }
 
     private static void OnEnhanceReceived(ExitGames.Client.Photon.EventData eventData)
@@ -230,7 +230,7 @@ public class HimPlugin : BaseUnityPlugin
         }
 
         HuntDirector.ApplyLocalEnhancement(
-            firstViewId: (int)data[0],
-            secondViewId: (int)data[1]);
+            enemyViewId: (int)data[0],
+            targetViewId: (int)data[1]);
     }
 }

@@ -562,7 +562,7 @@ public sealed class ParanoiaManager : MonoBehaviour
         HimRound.SetPhase(HimPhase.Dormant);
 
         ValuableObject head = second != null && second != nearest ? second : nearest;
-        InfectionDirector.ForceInfect(nearest, durationSeconds: 10f, lastValuable: head);
+        InfectionDirector.ForceInfect(nearest, limit: 10f, disguiseAs: head);
         Teleport(nearest, transform.position + transform.forward * 1.5f + Vector3.up * CheckInterval);
     }
 

@@ -151,7 +151,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
         // step.
         victim.tumble.TumbleOverrideTime(1.5f);
 
-        HimAudio.PlayAll(GripPoint, loud: true, volume: 1.3f, pitch: 0.6f, maxDistance: 60f);
+        HimAudio.PlayAll(GripPoint, impact: true, volume: 1.3f, pitch: 0.6f, range: 60f);
         Shake(GripPoint, strength: 6f);
         BroadcastGrab(victim, true);
 
@@ -1293,8 +1293,8 @@ public sealed class UpscreamEnhancer : MonoBehaviour
         if (NearestPlayer(BodyPosition, out float near) != null && near < 9f && _lurkSoundTimer <= 0f)
         {
             _lurkSoundTimer = UnityEngine.Random.Range(14f, 24f);
-            HimAudio.PlayAll(BodyPosition + Vector3.up * 0.4f, loud: false, volume: 0.22f,
-                pitch: 0.45f, maxDistance: 12f);
+            HimAudio.PlayAll(BodyPosition + Vector3.up * 0.4f, impact: false, volume: 0.22f,
+                pitch: 0.45f, range: 12f);
         }
 
         _lurkCheckTimer -= Time.deltaTime;
@@ -1364,7 +1364,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
             _body.rb.linearVelocity = Vector3.ClampMagnitude(v, 16f);
         }
 
-        HimAudio.PlayAll(BodyPosition, loud: true, volume: 1.5f, pitch: 0.5f, maxDistance: 60f);
+        HimAudio.PlayAll(BodyPosition, impact: true, volume: 1.5f, pitch: 0.5f, range: 60f);
 
         if (SemiFunc.IsMultiplayer())
             HimPlugin.BurstEvent.RaiseEvent(0,
@@ -1845,7 +1845,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
         _lurkVictim = null;
 
         if (applied)
-            HimAudio.PlayAll(BodyPosition, loud: true, volume: 0.9f, pitch: 0.6f, maxDistance: 60f);
+            HimAudio.PlayAll(BodyPosition, impact: true, volume: 0.9f, pitch: 0.6f, range: 60f);
     }
 
     /// <summary>Whether there is a flat ceiling of a usable height over the floor point, and where it is.</summary>
@@ -3082,7 +3082,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
         if (!_retreatSoundPlayed && _retreatTimer < 7f)
         {
             _retreatSoundPlayed = true;
-            HimAudio.PlayAll(BodyPosition, loud: false, volume: 0.85f, pitch: 0.72f, maxDistance: 60f);
+            HimAudio.PlayAll(BodyPosition, impact: false, volume: 0.85f, pitch: 0.72f, range: 60f);
         }
         if (_retreatTimer <= 0f)
             _retreating = false;
