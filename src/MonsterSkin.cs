@@ -543,7 +543,8 @@ namespace REPO.Him
 
         internal void LogDiagnostics()
         {
-            _ = HimPlugin.Log;
+            var log = HimPlugin.Log;
+            log.Warning($"[Him] Fur: {_furShaderName}");
             foreach (var slot in _furred)
             {
                 if (slot.Renderer == null)
@@ -551,7 +552,9 @@ namespace REPO.Him
                     continue;
                 }
 
-                _ = slot.WithFur[slot.WithFur.Length - 1];
+                // The fur pass is the last material of the furred array.
+                var fur = slot.WithFur[slot.WithFur.Length - 1];
+                log.Warning($"[Him] Fur pass on '{slot.Renderer.name}': {fur.name} ({fur.shader.name})");
             }
         }
 

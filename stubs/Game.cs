@@ -113,12 +113,13 @@ public class PlayerTumble : MonoBehaviour
     }
 }
 
-/// <summary>The player's hand: holds one object in front of the camera.</summary>
+/// <summary>The player's hand: holds one object where it was taken, carried along with the player.</summary>
 public class PhysGrabber : MonoBehaviour
 {
     public PhysGrabObject grabbedPhysGrabObject;
     public PlayerAvatar playerAvatar;
     internal float grabDisableTimer;
+    private Vector3 _holdOffset;
 
     public void Grab(PhysGrabObject target)
     {
@@ -127,6 +128,8 @@ public class PhysGrabber : MonoBehaviour
         grabbedPhysGrabObject = target;
         target.playerGrabbing.Add(this);
         target.grabbedLocal = playerAvatar != null && playerAvatar.isLocal;
+        _holdOffset = playerAvatar != null ? target.transform.position - playerAvatar.transform.position : Vector3.zero;
+        _holdOffset.y = Mathf.Max(_holdOffset.y, 1f);
     }
 
     public void Release()
@@ -148,10 +151,7 @@ public class PhysGrabber : MonoBehaviour
     {
         grabDisableTimer -= Time.deltaTime;
         if (grabbedPhysGrabObject == null || playerAvatar == null || grabbedPhysGrabObject.GetComponent<PhysGrabHinge>() != null) return;
-        Transform eye = playerAvatar.localCamera != null ? playerAvatar.localCamera.transform : playerAvatar.transform;
-        Vector3 forward = eye.forward;
-        forward.y = 0f;
-        grabbedPhysGrabObject.Teleport(playerAvatar.transform.position + Vector3.up * 1f + forward.normalized * 1f, grabbedPhysGrabObject.transform.rotation);
+        grabbedPhysGrabObject.Teleport(playerAvatar.transform.position + _holdOffset, grabbedPhysGrabObject.transform.rotation);
     }
 }
 
@@ -472,6 +472,7 @@ public class EnemyNavMeshAgent : MonoBehaviour
         if (Agent == null) return;
         Agent.isStopped = stopTimer > 0f;
         if (overrideTimer <= 0f) Agent.speed = DefaultSpeed;
+        Agent.Advance(Time.deltaTime);
     }
 }
 
@@ -557,12 +558,13 @@ public class EnemyUpscreamAnim : MonoBehaviour
     public Sound hurtSound = new Sound();
 }
 
-/// <summary>The screamer's own AI: in GoToPlayer it attacks its target once in reach, and an
-/// attack ends after a moment.</summary>
+/// <summary>The screamer's own AI: its spawn ends in Idle after a moment, in GoToPlayer it attacks
+/// its target once in reach, and an attack ends after a moment.</summary>
 public class EnemyUpscream : MonoBehaviour
 {
     public enum State { Spawn, Idle, Roam, Investigate, PlayerNotice, GoToPlayer, Attack, Leave, Stun }
 
+    public const float SpawnTime = 1f;
     public const float AttackReach = 2f;
     public const float AttackTime = 1.2f;
 
@@ -586,7 +588,11 @@ public class EnemyUpscream : MonoBehaviour
         stateTimer -= Time.deltaTime;
         stateTime += Time.deltaTime;
         Transform self = enemy != null ? enemy.transform : transform;
-        if (currentState == State.GoToPlayer && targetPlayer != null
+        if (currentState == State.Spawn && stateTime > SpawnTime)
+        {
+            UpdateState(State.Idle);
+        }
+        else if (currentState == State.GoToPlayer && targetPlayer != null
             && Vector3.Distance(self.position, targetPlayer.transform.position) < AttackReach)
         {
             attacks++;

@@ -108,7 +108,5 @@ namespace UnityEngine.AI
             transform.position = next;
             if (step.sqrMagnitude > 1e-8f) transform.rotation = Quaternion.LookRotation(step);
         }
-
-        private void Update() => Advance(Time.deltaTime);
     }
 }

@@ -36,38 +36,39 @@ namespace UnityEngine
         private float _time;
         private float _startedAt;
         private bool _playing;
+        private float _pitch = 1f;
+        private bool _loop;
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
+        public float pitch { get => _pitch; set { Settle(); _pitch = value; } }
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public float dopplerLevel { get; set; } = 1f;
-        public bool loop { get; set; }
+        public bool loop { get => _loop; set { Settle(); _loop = value; } }
         public bool playOnAwake { get; set; } = true;
         public AudioRolloffMode rolloffMode { get; set; }
 
         /// <summary>Playback position in seconds; it advances while the source plays.</summary>
         public float time
         {
-            get
-            {
-                if (!_playing || clip == null) return _time;
-                float t = _time + (Time.time - _startedAt) * Mathf.Abs(pitch);
-                return loop && clip.length > 0f ? t % clip.length : Mathf.Min(t, clip.length);
-            }
+            get { Settle(); return _time; }
             set { _time = value; _startedAt = Time.time; }
         }
 
-        public bool isPlaying
+        public bool isPlaying { get { Settle(); return _playing && clip != null; } }
+
+        // A one-shot play stops, back at 0, once it reaches the clip's end; a new pitch or loop
+        // counts from now, so it neither rewrites the time already played nor revives a play
+        // that has ended.
+        private void Settle()
         {
-            get
-            {
-                if (!_playing || clip == null) return false;
-                if (!loop && _time + (Time.time - _startedAt) * Mathf.Abs(pitch) >= clip.length) _playing = false;
-                return _playing;
-            }
+            if (!_playing || clip == null) return;
+            float t = _time + (Time.time - _startedAt) * Mathf.Abs(_pitch);
+            if (!_loop && t >= clip.length) { _playing = false; _time = 0f; return; }
+            _time = _loop && clip.length > 0f ? t % clip.length : t;
+            _startedAt = Time.time;
         }
 
         public void Play()
