@@ -72,7 +72,6 @@ public class HimPlugin : BaseUnityPlugin
 
     private void Update()
     {
-        FlashlightDirector.Tick(Time.deltaTime);
         EnsureDirectorAttached();
         Heartbeat();
     }

@@ -175,13 +175,33 @@ public class RoundTests
         Assert.Equal(dim, RenderSettings.ambientLight);
         Assert.NotNull(Object.FindAnyObjectByType<UpscreamEnhancer>());
 
+        // Three seconds of dark, a two-second fade into the panic, then the panic for the hunt's
+        // duration.
+        float hunting = Time.time;
         Assert.True(host.RunUntil(() => HimRound.Phase == HimPhase.Aftermath, 20f));
+        Assert.InRange(Time.time - hunting, 14.5f, 15.5f);
         Assert.True(host.RunUntil(() => HimRound.Phase == HimPhase.Dormant, 6f));
         host.Run(0.2f);
         Assert.Equal(4, host.LampsLit);
         Assert.Equal(ambient, RenderSettings.ambientLight);
         Assert.True(host.Flashlight.enabled);
         Assert.Equal(1f, host.Flashlight.intensity, 3);
+    }
+
+    [Fact]
+    public void Round_InMultiplayerCarrierAndCureTravelAsEvents()
+    {
+        var host = Host.Start(Quick, multiplayer: true);
+        Transform item = Infect(host);
+        CarryAndLookAway(host, item);
+        Assert.True(host.RunUntil(() => HimRound.Phase == HimPhase.Hunting, 40f));
+
+        var target = NetworkedEvent.Raised.First(e => e.Name == "Him_Target");
+        Assert.Equal(host.Player.photonView.ViewID, target.Content);
+        Assert.Equal(host.Player.photonView.ViewID, InfectionDirector.CarrierViewId);
+        Assert.True(host.RunUntil(() => HimRound.Phase == HimPhase.Dormant, 25f));
+        Assert.Contains(NetworkedEvent.Raised, e => e.Name == "Him_Cure");
+        Assert.Equal(new[] { item.name.Replace("Valuable ", "") + " mesh" }, Host.Shows(item));
     }
 
     [Fact]
