@@ -25,6 +25,9 @@ internal sealed class Host
 {
     private static readonly List<(FieldInfo Field, object Value)> Initial = Snapshot();
 
+    /// <summary>The host of the test running now.</summary>
+    internal static Host Current { get; private set; }
+
     internal string Folder { get; private set; }
     internal LevelGenerator Level => LevelGenerator.Instance;
     internal PlayerAvatar Player => Level.LocalPlayer;
@@ -35,7 +38,7 @@ internal sealed class Host
     internal static Host Start(string[] settings = null, bool multiplayer = false, bool secondPlayer = false,
         params (string Name, byte[] Bytes)[] files)
     {
-        var host = new Host { Folder = Path.Combine(Path.GetTempPath(), "him-" + Guid.NewGuid().ToString("N")) };
+        var host = Current = new Host { Folder = Path.Combine(Path.GetTempPath(), "him-" + Guid.NewGuid().ToString("N")) };
         PlayerLoop.Reset();
         NavMesh.ClearFloors();
         new HarmonyLib.Harmony(HimPlugin.Guid).UnpatchAll(HimPlugin.Guid);
@@ -66,6 +69,11 @@ internal sealed class Host
     }
 
     internal void Run(float seconds) => PlayerLoop.Run(seconds);
+
+    internal static void RunFrames(int frames)
+    {
+        for (int i = 0; i < frames; i++) PlayerLoop.Step();
+    }
 
     /// <summary>Steps frame by frame until the condition holds; false if it never does in time.</summary>
     internal bool RunUntil(Func<bool> condition, float seconds)
