@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -48,6 +49,21 @@ public class LoadTests
 
         Assert.Single(host.Player.GetComponents<ParanoiaManager>());
         Assert.Empty(host.Level.OtherPlayer.GetComponents<ParanoiaManager>());
+
+        // Its Start preloaded the overlay, prewarmed the stingers, staged the Loom head and
+        // loaded the fur assets.
+        Assert.NotNull(typeof(HorrorOverlay).GetField("_noiseFrames", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null));
+        Assert.All(AudioScare.instance.softSounds, c => Assert.Equal(AudioDataLoadState.Loaded, c.loadState));
+        var staged = (GameObject)typeof(HuntDirector).GetField("_stagedHead", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        Assert.NotNull(staged.transform.Find("Head ANIM"));
+        Assert.True(FurAssets.Done);
+    }
+
+    [Fact]
+    public void Director_StartsTheHostsInfectionLoop()
+    {
+        var host = Host.Start(new[] { "Infection.DelayMin=10", "Infection.DelayMax=10", "Infection.LevelChance=1" });
+        Assert.True(host.RunUntil(() => InfectionDirector.Active, 12f));
     }
 
     [Fact]

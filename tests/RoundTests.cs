@@ -224,6 +224,21 @@ public class RoundTests
     }
 
     [Fact]
+    public void Reset_SceneLoadEndsTheRound()
+    {
+        var host = Host.Start(Quick);
+        Infect(host);
+        host.Press(KeyCode.KeypadMinus);
+        host.Run(1f);
+        Assert.Equal(HimPhase.Arriving, HimRound.Phase);
+
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Level");
+        Assert.Equal(HimPhase.Dormant, HimRound.Phase);
+        Assert.False(FlashlightDirector.IsOverriding);
+        Assert.False(SceneLightDirector.HasWorkToUndo);
+    }
+
+    [Fact]
     public void Reset_ResetAllRestoresCapturedLightsAndTheDisguise()
     {
         var host = Host.Start(Quick);
