@@ -851,12 +851,12 @@ namespace REPO.Him
             door.Open();
             // The sign is asked for his opposite face, so the leaf swings away from him.
             float sign = door.MotorSign(leftSide ? -1f : 1f);
-            door.Drive(sign * ThrowSpeedDeg, 0.08f);
 
             float t = 0f;
             int frames = 0;
             using (door.Protect())
             {
+                door.Drive(sign * ThrowSpeedDeg, 0.08f);
                 while (t < ThrowPushTime && door.Alive)
                 {
                     yield return new WaitForFixedUpdate();

@@ -254,7 +254,10 @@ public class LevelGenerator : MonoBehaviour
         var rb = body.AddComponent<Rigidbody>();
         rb.isKinematic = true;
         rb.mass = 3f;
-        body.AddComponent<CapsuleCollider>().radius = 0.3f;
+        // One metre tall about its centre, so the body at rest on a floor has the feet on it.
+        CapsuleCollider capsule = body.AddComponent<CapsuleCollider>();
+        capsule.radius = 0.3f;
+        capsule.height = 1f;
         PhysGrabObject grab = body.AddComponent<PhysGrabObject>();
         grab.rb = rb;
         PlayerTumble tumble = body.AddComponent<PlayerTumble>();

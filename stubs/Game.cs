@@ -219,7 +219,6 @@ public class PhysGrabHinge : MonoBehaviour
     private void Update()
     {
         closeDisableTimer -= Time.deltaTime;
-        if (Time.frameCount % 15 == 0) System.Console.WriteLine($"DBG {name} t={Time.time:F2} angle={(joint != null ? joint.angle : -999):F0} broken={broken} closed={closed} pos={transform.position} motor={(joint != null && joint.useMotor ? joint.motor.targetVelocity : 0)}");
         if (joint != null && !broken) closed = Mathf.Abs(joint.angle) < 3f && closeDisableTimer <= 0f;
     }
 }

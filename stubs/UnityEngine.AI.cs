@@ -106,7 +106,9 @@ namespace UnityEngine.AI
             Vector3 next = transform.position + step;
             if (NavMesh.SamplePosition(next, out NavMeshHit hit, 2f, NavMesh.AllAreas)) next.y = hit.position.y;
             transform.position = next;
-            if (step.sqrMagnitude > 1e-8f) transform.rotation = Quaternion.LookRotation(step);
+            // It faces its way of travel by turning at angularSpeed, as Unity's agent does.
+            if (step.sqrMagnitude > 1e-8f)
+                transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(step), angularSpeed * dt);
         }
     }
 }
