@@ -110,6 +110,8 @@ static void Status(LevelGenerator level, PlayerAvatar me)
             .Where(r => r.enabled).Select(r => r.GetComponent<MeshFilter>()?.sharedMesh?.name));
         Console.WriteLine($"valuable {v.name} at {v.transform.position} shows {shows}");
     }
+    foreach (PhysGrabHinge door in new[] { level.Door, level.LockerDoor }.Where(d => d != null))
+        Console.WriteLine($"door {door.name} {(door.broken || door.joint == null ? "torn off" : $"angle {door.joint.angle:F0}")}");
     foreach (EnemyParent e in GameObject.FindObjectsByType<EnemyParent>(FindObjectsSortMode.None))
     {
         EnemyUpscream ai = e.GetComponentInChildren<EnemyUpscream>();

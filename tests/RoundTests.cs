@@ -61,7 +61,7 @@ public class RoundTests
         host.Run(30f);
 
         Assert.False(InfectionDirector.Active);
-        Assert.All(host.Level.Valuables, v => Assert.DoesNotContain("Goblet mesh", Host.Shows(v).Where(_ => v.name != "Valuable Goblet")));
+        Assert.Single(host.Level.Valuables, v => Host.Shows(v).Contains("Goblet mesh"));
     }
 
     [Fact]
@@ -108,6 +108,12 @@ public class RoundTests
 
         Assert.True(host.RunUntil(() => HimRound.Phase == HimPhase.Stalking, 3f));
         Assert.Contains(NetworkedEvent.Raised, e => e.Name == "Him_Target");
+
+        // A soft stinger sounds behind the player while the countdown runs.
+        AudioSource stalk = Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Single(s => s.name == "HimStalkSource");
+        Assert.True(host.RunUntil(() => stalk.PlayCount > 0, 1f));
+        Assert.StartsWith("soft", stalk.clip.name);
+        Assert.True(Vector3.Dot(stalk.transform.position - host.Player.transform.position, host.Player.transform.forward) < -1f);
         Assert.True(host.RunUntil(() => HimRound.Phase == HimPhase.Arriving, 10f));
     }
 
@@ -252,7 +258,7 @@ public class RoundTests
         HimRound.ResetAll("test");
         host.Run(0.1f);
         Assert.Equal(4, host.LampsLit);
-        Assert.Equal(new[] { "Vase mesh", "Clock mesh", "Radio mesh" }.Single(n => n.StartsWith(item.name.Replace("Valuable ", ""))), Host.Shows(item).Single());
+        Assert.Equal(new[] { item.name.Replace("Valuable ", "") + " mesh" }, Host.Shows(item));
         Assert.True(host.Flashlight.enabled);
     }
 
