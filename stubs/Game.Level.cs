@@ -1,5 +1,5 @@
 // Stand-in for the game's level generation: LevelGenerator builds one small level shared by the
-// example and the tests: a truck room, a corridor and two rooms with floors, walls and flat
+// example and the tests: a truck room, a corridor, a passage and two rooms with floors, walls and flat
 // ceilings, lamps and a neon strip, a cart holding a valuable, loose valuables, a hinged door
 // and a locker, the local player (and a second one on request), the scare pools, and the
 // screamer's and the Loom's enemy setups.
@@ -66,11 +66,14 @@ public class LevelGenerator : MonoBehaviour
         scare.softSounds = Enumerable.Range(1, 4).Select(i => new AudioClip("soft " + i, 2f)).ToArray();
         RenderSettings.ambientLight = new Color(0.2f, 0.2f, 0.25f, 1f);
 
-        // Truck room west, corridor along x, room A east behind a door, room B north with a locker.
+        // Truck room west, corridor along x, room A east behind a door, room B north through a
+        // short passage with a locker; each floor's sides are walled where no other floor meets them.
         RoomVolume truck = Room("Truck Room", new Vector3(-16f, 0f, 0f), new Vector3(8f, 4f, 8f), truckRoom: true);
         RoomVolume corridor = Room("Corridor", new Vector3(0f, 0f, 0f), new Vector3(24f, 3f, 3f));
         RoomVolume roomA = Room("Room A", new Vector3(20f, 0f, 0f), new Vector3(16f, 4f, 12f));
-        RoomVolume roomB = Room("Room B", new Vector3(2f, 0f, 9f), new Vector3(12f, 4f, 15f));
+        Room("Passage", new Vector3(2f, 0f, 2.5f), new Vector3(3f, 3f, 2f));
+        RoomVolume roomB = Room("Room B", new Vector3(2f, 0f, 10f), new Vector3(12f, 4f, 13f));
+        Walls();
         Point(truck, new Vector3(-16f, 0f, 0f), truckPoint: true);
         Point(corridor, new Vector3(-6f, 0f, 0f));
         Point(corridor, new Vector3(6f, 0f, 0f));
@@ -79,7 +82,7 @@ public class LevelGenerator : MonoBehaviour
         Point(roomB, new Vector3(0f, 0f, 12f));
         Point(roomB, new Vector3(5f, 0f, 6f));
 
-        foreach (Vector3 at in new[] { new Vector3(-16f, 3.6f, 0f), new Vector3(0f, 2.7f, 0f), new Vector3(20f, 3.6f, 0f), new Vector3(2f, 3.6f, 9f) })
+        foreach (Vector3 at in new[] { new Vector3(-16f, 3.6f, 0f), new Vector3(0f, 2.7f, 0f), new Vector3(20f, 3.6f, 0f), new Vector3(2f, 3.6f, 10f) })
         {
             var lamp = new GameObject("Lamp");
             lamp.transform.position = at;
@@ -132,9 +135,69 @@ public class LevelGenerator : MonoBehaviour
         volume.center = new Vector3(0f, size.y * 0.5f, 0f);
         volume.size = size;
         Box(go.transform, "Floor", new Vector3(0f, -0.1f, 0f), new Vector3(size.x, 0.2f, size.z));
-        NavMesh.AddFloor(new Bounds(floorCentre + new Vector3(0f, -0.1f, 0f), new Vector3(size.x, 0.2f, size.z)));
+        var floor = new Bounds(floorCentre + new Vector3(0f, -0.1f, 0f), new Vector3(size.x, 0.2f, size.z));
+        NavMesh.AddFloor(floor);
+        _floors.Add((floor, size.y, go.transform));
         Box(go.transform, "Ceiling", new Vector3(0f, size.y + 0.1f, 0f), new Vector3(size.x, 0.2f, size.z));
         return room;
+    }
+
+    // Each room's floor box and ceiling height, from which the walls are made.
+    private readonly List<(Bounds floor, float height, Transform room)> _floors = new List<(Bounds, float, Transform)>();
+    private const float WallThickness = 0.2f;
+
+    // Every side of every floor gets a wall just outside it, from under the floor to over the
+    // ceiling, except where another floor at that height carries on past the side: that span is
+    // the open portal, with a lintel above it when the floor beyond has a lower ceiling.
+    private void Walls()
+    {
+        foreach ((Bounds f, float height, Transform room) in _floors)
+        {
+            float top = f.max.y, roof = top + height + WallThickness;
+            foreach ((int axis, float sign) in new[] { (0, -1f), (0, 1f), (2, -1f), (2, 1f) })
+            {
+                int along = 2 - axis;
+                float line = sign > 0f ? f.max[axis] : f.min[axis];
+                var open = new List<(float lo, float hi, float height)>();
+                foreach ((Bounds g, float gHeight, Transform _) in _floors)
+                {
+                    bool beyond = sign > 0f ? g.max[axis] > line + 0.01f && g.min[axis] <= line + 0.01f
+                                            : g.min[axis] < line - 0.01f && g.max[axis] >= line - 0.01f;
+                    float lo = Mathf.Max(f.min[along], g.min[along]), hi = Mathf.Min(f.max[along], g.max[along]);
+                    if (beyond && Mathf.Abs(g.max.y - top) < 0.05f && hi - lo > 0.01f) open.Add((lo, hi, gHeight));
+                }
+                float at = f.min[along];
+                foreach ((float lo, float hi, float gHeight) in open.OrderBy(o => o.lo))
+                {
+                    if (lo > at) Wall(room, axis, line, sign, at, lo, f.min.y, roof);
+                    if (gHeight < height) Wall(room, axis, line, sign, lo, hi, top + gHeight, roof);
+                    at = Mathf.Max(at, hi);
+                }
+                if (at < f.max[along]) Wall(room, axis, line, sign, at, f.max[along], f.min.y, roof);
+            }
+        }
+    }
+
+    // A wall box outside the side at `line`, spanning [lo, hi] along it and [bottom, roof] up. An end at
+    // a corner with no floor beyond is carried across the corner so the walls close there.
+    private void Wall(Transform room, int axis, float line, float sign, float lo, float hi, float bottom, float roof)
+    {
+        int along = 2 - axis;
+        bool Outside(float at)
+        {
+            Vector3 p = Vector3.zero;
+            p[axis] = line + sign * WallThickness * 0.5f;
+            p[along] = at;
+            return !_floors.Any(o => p.x > o.floor.min.x && p.x < o.floor.max.x && p.z > o.floor.min.z && p.z < o.floor.max.z);
+        }
+        if (Outside(lo - WallThickness * 0.5f)) lo -= WallThickness;
+        if (Outside(hi + WallThickness * 0.5f)) hi += WallThickness;
+        Vector3 centre = new Vector3(0f, (bottom + roof) * 0.5f, 0f), size = new Vector3(0f, roof - bottom, 0f);
+        centre[axis] = line + sign * WallThickness * 0.5f;
+        size[axis] = WallThickness;
+        centre[along] = (lo + hi) * 0.5f;
+        size[along] = hi - lo;
+        Box(room, "Wall", centre - room.position, size);
     }
 
     private void Point(RoomVolume room, Vector3 at, bool truckPoint = false)

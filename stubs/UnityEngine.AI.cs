@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.AI: the walkable area is the floor boxes the level declares
 // (NavMesh.AddFloor). SamplePosition finds the nearest floor point within a distance;
-// CalculatePath is complete when both ends are on the floor.
+// CalculatePath is complete when both ends are on floors joined through touching floors, and goes
+// through the middle of each shared edge; the agent walks those corners in turn.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -55,52 +56,122 @@ namespace UnityEngine.AI
 
         internal static bool OnFloor(Vector3 p) => Nearest(p, out Vector3 q) && (q - p).sqrMagnitude < 0.25f * 0.25f;
 
+        // Floors whose top faces touch or overlap at the same height are joined; the shared part
+        // of their tops is the portal. A touching pair gives a flat rectangle, a line on the floor.
+        private const float Tolerance = 0.05f;
+
+        private static bool Portal(Bounds a, Bounds b, out Bounds portal)
+        {
+            portal = default;
+            if (Mathf.Abs(a.max.y - b.max.y) > Tolerance) return false;
+            Vector3 min = new Vector3(Mathf.Max(a.min.x, b.min.x), a.max.y, Mathf.Max(a.min.z, b.min.z));
+            Vector3 max = new Vector3(Mathf.Min(a.max.x, b.max.x), a.max.y, Mathf.Min(a.max.z, b.max.z));
+            // Only a shared edge counts, not a shared corner point.
+            if (min.x > max.x + Tolerance || min.z > max.z + Tolerance || (max.x - min.x) + (max.z - min.z) < 0.5f) return false;
+            portal = new Bounds((min + max) * 0.5f, Vector3.Max(max - min, Vector3.zero));
+            return true;
+        }
+
+        // The floors a point stands on: those as near to it as the nearest one (it may sit on an edge).
+        private static List<int> Under(Vector3 p)
+        {
+            float Distance(Bounds f) => (new Vector3(Mathf.Clamp(p.x, f.min.x, f.max.x), f.max.y, Mathf.Clamp(p.z, f.min.z, f.max.z)) - p).magnitude;
+            float best = _floors.Count > 0 ? _floors.Min(Distance) : 0f;
+            return Enumerable.Range(0, _floors.Count).Where(i => Distance(_floors[i]) <= best + 0.01f).ToList();
+        }
+
         public static bool CalculatePath(Vector3 source, Vector3 target, int areaMask, NavMeshPath path)
         {
-            bool ok = Nearest(source, out Vector3 a) && (a - source).magnitude < 1f && OnFloor(target);
-            path.status = ok ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathInvalid;
-            path.corners = ok ? new[] { a, target } : new Vector3[0];
-            return ok;
+            path.ClearCorners();
+            if (!Nearest(source, out Vector3 a) || (a - source).magnitude >= 1f || !OnFloor(target)) return false;
+            // Breadth first over the floors from those under the start to any under the target.
+            List<int> from = Under(a), to = Under(target);
+            var previous = new Dictionary<int, int>();
+            var queue = new Queue<int>();
+            foreach (int i in from) { previous[i] = -1; queue.Enqueue(i); }
+            int end = -1;
+            while (queue.Count > 0 && end < 0)
+            {
+                int i = queue.Dequeue();
+                if (to.Contains(i)) { end = i; break; }
+                for (int j = 0; j < _floors.Count; j++)
+                    if (!previous.ContainsKey(j) && Portal(_floors[i], _floors[j], out _)) { previous[j] = i; queue.Enqueue(j); }
+            }
+            if (end < 0) return false;
+            var chain = new List<int>();
+            for (int i = end; i >= 0; i = previous[i]) chain.Insert(0, i);
+            // Each portal's midpoint lies on both floors it joins, so every leg stays on one floor.
+            var corners = new List<Vector3> { a };
+            for (int k = 0; k + 1 < chain.Count; k++)
+            {
+                Portal(_floors[chain[k]], _floors[chain[k + 1]], out Bounds portal);
+                corners.Add(portal.center);
+            }
+            corners.Add(target);
+            path.corners = corners.ToArray();
+            path.status = NavMeshPathStatus.PathComplete;
+            return true;
         }
     }
 
     public sealed class NavMeshAgent : Behaviour
     {
         private Vector3? _destination;
+        private Vector3[] _corners = new Vector3[0];
+        private int _next;
 
         public float speed { get; set; } = 3.5f;
         public float angularSpeed { get; set; } = 120f;
         public float acceleration { get; set; } = 8f;
         public float stoppingDistance { get; set; }
         public bool isStopped { get; set; }
-        public bool hasPath => _destination.HasValue;
+        public bool hasPath => _next < _corners.Length;
         public Vector3 destination { get => _destination ?? transform.position; set => SetDestination(value); }
-        public Vector3 steeringTarget => _destination ?? transform.position;
+        public Vector3 steeringTarget => hasPath ? _corners[_next] : transform.position;
         public Vector3 velocity { get; internal set; }
 
+        /// <summary>Paths from where it stands to the floor point nearest the target, as Unity's agent
+        /// samples its destination; false, with no path, when the two are not joined.</summary>
         public bool SetDestination(Vector3 target)
         {
             _destination = target;
-            return true;
+            var path = new NavMeshPath();
+            bool ok = NavMesh.SamplePosition(target, out NavMeshHit hit, 2f, NavMesh.AllAreas)
+                && NavMesh.CalculatePath(transform.position, hit.position, NavMesh.AllAreas, path);
+            _corners = path.corners;
+            _next = 1;
+            return ok;
         }
 
-        public void ResetPath() => _destination = null;
+        public void ResetPath()
+        {
+            _destination = null;
+            _corners = new Vector3[0];
+        }
 
         public bool Warp(Vector3 position)
         {
             transform.position = position;
-            _destination = null;
+            ResetPath();
             return true;
         }
 
-        /// <summary>Moves towards the destination at its speed; the owner calls it each frame.</summary>
+        /// <summary>Walks its path's corners in turn at its speed; the owner calls it each frame.</summary>
         internal void Advance(float dt)
         {
             velocity = Vector3.zero;
-            if (!enabled || isStopped || !_destination.HasValue) return;
-            Vector3 to = _destination.Value - transform.position;
+            if (!enabled || isStopped || !hasPath) return;
+            Vector3 to = _corners[_next] - transform.position;
             to.y = 0f;
-            if (to.magnitude <= Mathf.Max(stoppingDistance, 0.05f)) return;
+            bool last = _next == _corners.Length - 1;
+            if (to.magnitude <= (last ? Mathf.Max(stoppingDistance, 0.05f) : 0.05f))
+            {
+                // The last corner reached ends the path; a passed corner hands over to the next.
+                _next++;
+                if (last) return;
+                to = _corners[_next] - transform.position;
+                to.y = 0f;
+            }
             Vector3 step = Vector3.ClampMagnitude(to, speed * dt);
             velocity = step / dt;
             Vector3 next = transform.position + step;
