@@ -10,14 +10,12 @@ namespace ExitGames.Client.Photon
     {
         public byte Code { get; set; }
         public object CustomData { get; set; }
-        public int Sender { get; set; }
     }
 
     public struct SendOptions
     {
         public bool Reliability;
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
     }
 }
 

@@ -42,7 +42,6 @@ namespace UnityEngine
     public sealed class AssetBundleRequest : AsyncOperation
     {
         public Object[] allAssets { get; internal set; } = new Object[0];
-        public Object asset => allAssets.FirstOrDefault();
     }
 
     public sealed class AssetBundle : Object
@@ -85,10 +84,6 @@ namespace UnityEngine
     public sealed class Animator : Behaviour
     {
         public float speed { get; set; } = 1f;
-        private readonly Dictionary<string, object> _parameters = new Dictionary<string, object>();
-        public void SetBool(string name, bool value) => _parameters[name] = value;
-        public void SetTrigger(string name) => _parameters[name] = true;
-        public void SetFloat(string name, float value) => _parameters[name] = value;
     }
 
     public sealed class ParticleSystem : Component
@@ -102,8 +97,6 @@ namespace UnityEngine
                 foreach (ParticleSystem child in GetComponentsInChildren<ParticleSystem>(true))
                     if (child != this) child.isPlaying = true;
         }
-
-        public void Stop(bool withChildren = true) => isPlaying = false;
     }
 
     public sealed class ParticleSystemRenderer : Renderer { }

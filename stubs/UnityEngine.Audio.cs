@@ -93,8 +93,6 @@ namespace UnityEngine
             _playing = false;
             _time = 0f;
         }
-
-        public void PlayOneShot(AudioClip c, float volumeScale = 1f) { PlayCount++; }
     }
 
     public sealed class AudioDistortionFilter : Behaviour

@@ -7,10 +7,7 @@ using System.IO;
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
-    }
+    public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     public class UnityWebRequest : IDisposable
     {
@@ -27,13 +24,12 @@ namespace UnityEngine.Networking
         public string url { get; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public bool isDone => result != Result.InProgress;
         internal AudioClip clip;
 
         // The file is read and decoded on the next frame.
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            var op = new UnityWebRequestAsyncOperation { webRequest = this };
+            var op = new UnityWebRequestAsyncOperation();
             PlayerLoop.NextFrame(() => { Complete(); op.isDone = true; });
             return op;
         }

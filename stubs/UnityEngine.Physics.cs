@@ -10,7 +10,6 @@ namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
 
     public struct LayerMask
     {
@@ -67,13 +66,6 @@ namespace UnityEngine
         internal override Bounds LocalBox => new Bounds(center, size);
     }
 
-    public sealed class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        internal override Bounds LocalBox => new Bounds(center, Vector3.one * (radius * 2f));
-    }
-
     public sealed class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }
@@ -92,24 +84,15 @@ namespace UnityEngine
         }
     }
 
-    public sealed class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
-        internal override Bounds LocalBox => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
-    }
-
     public sealed class Rigidbody : Component
     {
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
-        public RigidbodyInterpolation interpolation { get; set; }
         public Vector3 centerOfMass { get; set; }
         public Vector3 inertiaTensor { get; set; } = new Vector3(0.1f, 0.1f, 0.1f);
         public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
@@ -118,10 +101,7 @@ namespace UnityEngine
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
 
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
         public void WakeUp() { }
-        public void Sleep() { linearVelocity = Vector3.zero; angularVelocity = Vector3.zero; }
 
         public Vector3 GetPointVelocity(Vector3 worldPoint) =>
             linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
@@ -168,19 +148,16 @@ namespace UnityEngine
 
     public sealed class HingeJoint : Component
     {
-        public Rigidbody connectedBody { get; set; }
         public Vector3 anchor { get; set; }
         public Vector3 axis { get; set; } = Vector3.up;
         public bool useMotor { get; set; }
         public JointMotor motor { get; set; }
         public bool useLimits { get; set; }
         public JointLimits limits { get; set; }
-        public bool useSpring { get; set; }
         public float breakForce { get; set; } = float.PositiveInfinity;
         public float breakTorque { get; set; } = float.PositiveInfinity;
         /// <summary>Degrees turned from where the joint was made.</summary>
         public float angle { get; internal set; }
-        public float velocity { get; internal set; }
     }
 
     public static class Physics
@@ -256,9 +233,6 @@ namespace UnityEngine
             hit = all.Length > 0 ? all.OrderBy(h => h.distance).First() : default;
             return all.Length > 0;
         }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, q);
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             SphereCastAll(origin, 0f, direction, maxDistance, layerMask, q);
@@ -378,9 +352,8 @@ namespace UnityEngine
             if (joint.useMotor) target += joint.motor.targetVelocity * dt;
             if (joint.useLimits) target = Mathf.Clamp(target, joint.limits.min, joint.limits.max);
             float delta = target - joint.angle;
-            joint.velocity = delta / dt;
             Vector3 axis = joint.transform.TransformDirection(joint.axis).normalized;
-            if (body != null) body.angularVelocity = axis * (joint.velocity * Mathf.Deg2Rad);
+            if (body != null) body.angularVelocity = axis * (delta / dt * Mathf.Deg2Rad);
             if (Mathf.Abs(delta) < 1e-6f) return;
             Vector3 pivot = joint.transform.TransformPoint(joint.anchor);
             Quaternion turn = Quaternion.AngleAxis(delta, axis);

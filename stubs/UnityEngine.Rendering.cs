@@ -32,7 +32,6 @@ namespace UnityEngine
 
         internal bool Declares(int id) => _properties.Any(p => PropertyToID(p) == id);
 
-        public static Shader Find(string name) => null;
     }
 
     public class Material : Object
@@ -46,11 +45,9 @@ namespace UnityEngine
             shader = source.shader;
             name = source.name;
             _values = new Dictionary<int, object>(source._values);
-            renderQueue = source.renderQueue;
         }
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = -1;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         public bool HasProperty(int id) => shader != null && shader.Declares(id);
@@ -65,12 +62,8 @@ namespace UnityEngine
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetVector(int id, Vector4 v) => _values[id] = v;
         public void SetVector(string name, Vector4 v) => SetVector(Shader.PropertyToID(name), v);
-        public Vector4 GetVector(int id) => _values.TryGetValue(id, out object v) && v is Vector4 x ? x : Vector4.zero;
         public void SetTexture(int id, Texture t) => _values[id] = t;
         public void SetTexture(string name, Texture t) => SetTexture(Shader.PropertyToID(name), t);
-        public Texture GetTexture(int id) => _values.TryGetValue(id, out object v) ? v as Texture : null;
-        public void EnableKeyword(string keyword) { }
-        public void DisableKeyword(string keyword) { }
     }
 
     public class Texture : Object
@@ -107,7 +100,6 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Color32[] pixels) => _pixels = (Color32[])pixels.Clone();
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
@@ -121,7 +113,6 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public Bounds bounds { get; set; }
-        public bool isReadable { get; private set; } = true;
 
         public Vector3[] vertices
         {
@@ -142,19 +133,7 @@ namespace UnityEngine
             bounds = b;
         }
 
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_vertices.Length];
-            for (int i = 0; i + 2 < _triangles.Length; i += 3)
-            {
-                Vector3 a = _vertices[_triangles[i]], b = _vertices[_triangles[i + 1]], c = _vertices[_triangles[i + 2]];
-                Vector3 f = Vector3.Cross(b - a, c - a);
-                n[_triangles[i]] += f; n[_triangles[i + 1]] += f; n[_triangles[i + 2]] += f;
-            }
-            _normals = n.Select(v => v.normalized).ToArray();
-        }
-
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
+        public void UploadMeshData(bool markNoLongerReadable) { }
 
         public MeshTopology GetTopology(int submesh) => MeshTopology.Triangles;
         public SubMeshDescriptor GetSubMesh(int index) => new SubMeshDescriptor { indexStart = 0, indexCount = _triangles.Length, baseVertex = 0 };
@@ -196,7 +175,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -216,20 +194,6 @@ namespace UnityEngine
         }
 
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])(value ?? Array.Empty<Material>()).Clone(); }
-
-        public Material material
-        {
-            get
-            {
-                if (_materials.Length > 0 && !_instanced) { _materials[0] = new Material(_materials[0]); _instanced = true; }
-                return sharedMaterial;
-            }
-            set => sharedMaterial = value;
-        }
-
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
-
-        private bool _instanced;
 
         /// <summary>World bounds: the mesh's bounds through the object's transform.</summary>
         public virtual Bounds bounds
@@ -262,14 +226,12 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public Color color { get; set; } = Color.white;
     }
 
     public sealed class Camera : Behaviour
     {
-        public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.enabled && c.tag == "MainCamera");
-        public float fieldOfView { get; set; } = 70f;
+        public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.enabled && c.gameObject.tag == "MainCamera");
     }
 
     public static class RenderSettings

@@ -10,8 +10,6 @@ namespace UnityEngine.SceneManagement
     {
         public Scene(int handle) { this.handle = handle; }
         public int handle { get; }
-        public string name => "Level";
-        public bool isLoaded => true;
     }
 
     public static class SceneManager

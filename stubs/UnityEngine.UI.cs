@@ -32,8 +32,6 @@ namespace UnityEngine
         public static Font CreateDynamicFontFromOSFont(string[] names, int size) => new Font(names.Length > 0 ? names[0] : "font");
 
         public bool RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal) => true;
-
-        internal static void RaiseRebuilt(Font f) => textureRebuilt?.Invoke(f);
     }
 }
 
