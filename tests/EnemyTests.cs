@@ -287,11 +287,36 @@ public class EnemyTests
 
         Assert.True((bool)trySpot.Invoke(null, args));
         Assert.Equal(4f, ((Vector3)args[5]).y, 1);
-        // A player near, another room's volume, and a low corridor ceiling each rule it out.
+        // A player near, another room's volume, a ceiling under 2.2 m and one that is not flat
+        // across his body each rule it out.
         Assert.False((bool)trySpot.Invoke(null, new object[] { a, a, roomA, Vector3.Distance(a, host.Player.transform.position) + 1f, null, null }));
         RoomVolume truck = host.Level.LevelPathPoints.First(p => p.Room.Truck).Room;
         Assert.False((bool)trySpot.Invoke(null, new object[] { a, a, truck, 7f, null, null }));
-        Vector3 c = PointIn(host, "Corridor");
-        Assert.True((bool)trySpot.Invoke(null, new object[] { c, c, null, 0f, null, null }));
+        var shelf = new GameObject("Shelf").AddComponent<BoxCollider>();
+        shelf.transform.position = a + new Vector3(0f, 2.1f, 0f);
+        shelf.size = new Vector3(2f, 0.1f, 2f);
+        Assert.False((bool)trySpot.Invoke(null, new object[] { a, a, roomA, 7f, null, null }));
+        shelf.transform.position = a + new Vector3(0.9f, 3.5f, 0f);
+        Assert.False((bool)trySpot.Invoke(null, new object[] { a, a, roomA, 7f, null, null }));
+    }
+
+    [Fact]
+    public void Ceiling_AfterTheLastExtractionHePrefersRoomsOnTheWayBack()
+    {
+        var host = Host.Start(Hunt);
+        UpscreamEnhancer him = Summon(host);
+        host.Player.transform.position = host.Level.LevelPathPoints.Last(p => p.Room.name == "Room A").transform.position;
+        RoundDirector.instance.allExtractionPointsCompleted = true;
+        host.Run(0.1f);
+
+        // Off the route, room B would do as well as the corridor; every pick is on the way back.
+        MethodInfo route = typeof(UpscreamEnhancer).GetMethod("BuildRoute", BindingFlags.Instance | BindingFlags.NonPublic);
+        MethodInfo onRoute = typeof(UpscreamEnhancer).GetMethod("RoomOnRoute", BindingFlags.Instance | BindingFlags.NonPublic);
+        for (int i = 0; i < 8; i++)
+        {
+            Assert.True(him.BeginLurk());
+            route.Invoke(him, null);
+            Assert.True((bool)onRoute.Invoke(him, new object[] { Field<RoomVolume>(him, "_lurkRoomVolume") }));
+        }
     }
 }
