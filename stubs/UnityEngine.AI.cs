@@ -33,13 +33,17 @@ namespace UnityEngine.AI
         public static void AddFloor(Bounds floor) => _floors.Add(floor);
         public static void ClearFloors() => _floors.Clear();
 
+        // The point of a floor's top face nearest to p.
+        private static Vector3 Top(Bounds f, Vector3 p) =>
+            new Vector3(Mathf.Clamp(p.x, f.min.x, f.max.x), f.max.y, Mathf.Clamp(p.z, f.min.z, f.max.z));
+
         private static bool Nearest(Vector3 p, out Vector3 best)
         {
             best = p;
             float bestDistance = float.PositiveInfinity;
             foreach (Bounds f in _floors)
             {
-                Vector3 q = new Vector3(Mathf.Clamp(p.x, f.min.x, f.max.x), f.max.y, Mathf.Clamp(p.z, f.min.z, f.max.z));
+                Vector3 q = Top(f, p);
                 float d = (q - p).sqrMagnitude;
                 if (d < bestDistance) { bestDistance = d; best = q; }
             }
@@ -75,7 +79,7 @@ namespace UnityEngine.AI
         // The floors a point stands on: those as near to it as the nearest one (it may sit on an edge).
         private static List<int> Under(Vector3 p)
         {
-            float Distance(Bounds f) => (new Vector3(Mathf.Clamp(p.x, f.min.x, f.max.x), f.max.y, Mathf.Clamp(p.z, f.min.z, f.max.z)) - p).magnitude;
+            float Distance(Bounds f) => (Top(f, p) - p).magnitude;
             float best = _floors.Count > 0 ? _floors.Min(Distance) : 0f;
             return Enumerable.Range(0, _floors.Count).Where(i => Distance(_floors[i]) <= best + 0.01f).ToList();
         }
