@@ -123,6 +123,7 @@ namespace UnityEngine.AI
         private Vector3? _destination;
         private Vector3[] _corners = new Vector3[0];
         private int _next;
+        private bool _placed;
 
         public float speed { get; set; } = 3.5f;
         public float angularSpeed { get; set; } = 120f;
@@ -138,6 +139,7 @@ namespace UnityEngine.AI
         /// samples its destination; false, with no path, when the two are not joined.</summary>
         public bool SetDestination(Vector3 target)
         {
+            if (!_placed) Place();
             _destination = target;
             var path = new NavMeshPath();
             bool ok = NavMesh.SamplePosition(target, out NavMeshHit hit, 2f, NavMesh.AllAreas)
@@ -156,14 +158,23 @@ namespace UnityEngine.AI
         public bool Warp(Vector3 position)
         {
             transform.position = position;
+            Place();
             ResetPath();
             return true;
+        }
+
+        // Unity's agent stands on the nearest navmesh point once placed (instantiated or warped) near it.
+        private void Place()
+        {
+            _placed = true;
+            if (NavMesh.SamplePosition(transform.position, out NavMeshHit hit, 2f, NavMesh.AllAreas)) transform.position = hit.position;
         }
 
         /// <summary>Walks its path's corners in turn at its speed; the owner calls it each frame.</summary>
         internal void Advance(float dt)
         {
             velocity = Vector3.zero;
+            if (!_placed) Place();
             if (!enabled || isStopped || !hasPath) return;
             Vector3 to = _corners[_next] - transform.position;
             to.y = 0f;

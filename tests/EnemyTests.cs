@@ -119,6 +119,18 @@ public class EnemyTests
     }
 
     [Fact]
+    public void Chase_AfterARealArrivalHeClosesOnTheCarrier()
+    {
+        // He arrives where the carried valuable is held, above the floor, and must still find it.
+        var host = Host.Start(RoundTests.Quick);
+        RoundTests.CarryAndLookAway(host, RoundTests.Infect(host));
+        Assert.True(host.RunUntil(() => Him != null, 40f));
+        host.Player.physGrabber.Release();
+        host.Player.transform.position = PointIn(host, "Room A");
+        Assert.True(host.RunUntil(() => Vector3.Distance(Him.BodyPosition, host.Player.transform.position) < 4f, 20f));
+    }
+
+    [Fact]
     public void Chase_SlowUpCloseChaseSpeedFarOff()
     {
         var host = Host.Start(Hunt.Append("Hunt.ChaseSpeed=12").ToArray());
