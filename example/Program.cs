@@ -51,6 +51,10 @@ while ((line = Console.ReadLine()) != null)
             PlayerLoop.Step();
             break;
         case "look":
+            // The game turns the player about the vertical axis with the camera.
+            Vector3 flat = Vec(words) - me.transform.position;
+            flat.y = 0f;
+            if (flat.sqrMagnitude > 0.0001f) me.transform.rotation = Quaternion.LookRotation(flat);
             Transform eye = me.localCamera.transform;
             eye.rotation = Quaternion.LookRotation(Vec(words) - eye.position);
             PlayerLoop.Step();
@@ -118,6 +122,8 @@ static void Status(LevelGenerator level, PlayerAvatar me)
         Transform body = e.Enemy != null && e.Enemy.Rigidbody != null ? e.Enemy.Rigidbody.transform : e.transform;
         Console.WriteLine($"enemy {e.enemyName} state {(ai != null ? ai.currentState.ToString() : "-")} at {body.position} scale {e.transform.localScale.x:F2} up {body.up.y:F2}");
     }
+    foreach (AudioSource s in GameObject.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Where(s => s.isPlaying))
+        Console.WriteLine($"playing {s.name}: {s.clip.name} volume {s.volume:F2}{(s.loop ? " looping" : "")}");
     string parts = string.Join(", ", me.GetComponents<MonoBehaviour>().Select(c => c.GetType().Name));
     Console.WriteLine($"player at {me.transform.position}{(me.tumble.isTumbling ? " tumbling" : "")} with {parts}");
 }
