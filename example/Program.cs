@@ -52,11 +52,11 @@ while ((line = Console.ReadLine()) != null)
             break;
         case "look":
             // The game turns the player about the vertical axis with the camera.
-            Vector3 flat = Vec(words) - me.transform.position;
+            Vector3 at = Vec(words), flat = at - me.transform.position;
             flat.y = 0f;
             if (flat.sqrMagnitude > 0.0001f) me.transform.rotation = Quaternion.LookRotation(flat);
             Transform eye = me.localCamera.transform;
-            eye.rotation = Quaternion.LookRotation(Vec(words) - eye.position);
+            eye.rotation = Quaternion.LookRotation(at - eye.position);
             PlayerLoop.Step();
             break;
         case "join":
