@@ -70,7 +70,8 @@ internal static class HimRound
                 && ActiveSequence == null
                 && !InfectionDirector.Active
                 && !SceneLightDirector.HasWorkToUndo
-                && !FlashlightDirector.IsOverriding;
+                && !FlashlightDirector.IsOverriding
+                && !LurkerActive;
         }
     }
 

@@ -372,7 +372,7 @@ internal static class InfectionDirector
         {
             return;
         }
-        HimRound.SomeoneElseIsCarrier = localView != carrierViewId;
+        HimRound.SomeoneElseIsCarrier = carrierViewId != 0 && localView != carrierViewId;
     }
 
     // ---------------------------------------------------------------- cure

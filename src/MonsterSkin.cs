@@ -28,6 +28,8 @@ namespace REPO.Him
         private readonly List<Mesh> _bristleMeshes = new List<Mesh>();
 
         private bool _furVisible = true;
+        // Counts regrowths, so a bristle build started before the latest one is known as stale.
+        private int _bristleBuild;
         private bool _disposed;
         private EnemyHealth _health;
         private List<Renderer> _coat;
@@ -409,6 +411,7 @@ namespace REPO.Him
             // The style is captured now so that the callback can tell whether it changed during
             // the build.
             var style = Style;
+            var build = _bristleBuild;
 
             // The build completes later, so the callback may run after Dispose, after a regrow or
             // after a style change.
@@ -422,8 +425,8 @@ namespace REPO.Him
                         return;
                     }
 
-                    // Disposed, or the style changed, while this was building.
-                    if (_disposed || renderer == null || style != Style)
+                    // Disposed, regrown, or the style changed, while this was building.
+                    if (_disposed || renderer == null || style != Style || build != _bristleBuild)
                     {
                         // This build was never recorded in _bristleMeshes, so its meshes are
                         // destroyed here along with the object.
@@ -469,6 +472,8 @@ namespace REPO.Him
                 }
             }
             _bristleMeshes.Clear();
+            // Builds still in flight belong to the coat just removed.
+            _bristleBuild++;
 
             foreach (var renderer in _coat)
             {
@@ -514,8 +519,9 @@ namespace REPO.Him
 
         internal void SetFurVisible(bool visible)
         {
-            // Requests that change nothing, or that arrive while there is no fur, are dropped.
-            if (visible == _furVisible || (_furred.Count == 0 && _bristles.Count == 0))
+            // Requests that change nothing are dropped. With no fur yet the flag is still kept, so
+            // bristles still building follow it.
+            if (visible == _furVisible)
             {
                 return;
             }

@@ -389,7 +389,7 @@ public sealed class ParanoiaManager : MonoBehaviour
             yield return new WaitForSeconds(UnityEngine.Random.Range(0.04f, 0.15f));
         }
 
-        Coroutine flicker = HimRunner.Run(SceneLightDirector.AmbientFlicker(35f));
+        SceneLightDirector.Flicker = HimRunner.Run(SceneLightDirector.AmbientFlicker(35f));
         SceneLightDirector.BeginShutdown(25f);
 
         HorrorOverlay? overlay = HorrorOverlay.Create();
@@ -414,7 +414,7 @@ public sealed class ParanoiaManager : MonoBehaviour
 
         yield return new WaitForSeconds(0.8f);
         // The flicker is stopped before the fade so both do not set the ambient light at once.
-        HimRunner.Stop(ref flicker);
+        HimRunner.Stop(ref SceneLightDirector.Flicker);
 
         FlashlightDirector.FadeOut(1.2f);
         yield return SceneLightDirector.FadeAmbientTo(0.4f, 1.2f);

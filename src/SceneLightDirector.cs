@@ -50,6 +50,11 @@ internal static class SceneLightDirector
 
     private static Coroutine _shutdown;
     private static Coroutine _restore;
+    /// <summary>
+    /// The arrival's ambient flicker, kept here so a restore stops it before it dims the scene
+    /// again.
+    /// </summary>
+    internal static Coroutine Flicker;
 
     /// <summary>
     /// This overwrites every stored original with the current values. If it is called after an
@@ -428,9 +433,18 @@ internal static class SceneLightDirector
     {
         StopShutdown();
         HimRunner.Stop(ref _restore);
-        _overriding = false;
-        // Reset so the next ApplyAmbient is not skipped when it comes in the same frame.
+        HimRunner.Stop(ref Flicker);
+        // Reset so the ApplyAmbient below, and the next one, are not skipped when one already ran
+        // this frame.
         _lastApplyFrame = -1;
+        // The original ambient goes back before the override ends, or the scene keeps the dimmed
+        // colour; only in the scene it was captured in, since a new level brings its own.
+        if (_overriding && _capturedScene == (int)SceneManager.GetActiveScene().handle)
+        {
+            SetAmbientColor(OriginalAmbientColor);
+            ApplyAmbient();
+        }
+        _overriding = false;
 
         foreach (PropLight l in _lights)
         {

@@ -234,7 +234,7 @@ namespace REPO.Him
                         yield return null;
                         // Unity's == null is true for destroyed objects; the loop stops if the
                         // limb or fur root went away while waiting.
-                        if (_limb == null || parent == null) yield break;
+                        if (_limb == null || parent == null) { _done(null); yield break; }
                     }
                     builder.Attach(parent, _limb.name);
                 }

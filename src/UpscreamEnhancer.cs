@@ -138,9 +138,9 @@ public sealed class UpscreamEnhancer : MonoBehaviour
             yield return null;
         }
 
-        if (Vector3.Distance(GripPoint, VictimPoint(victim)) > 2.6f)
+        if (!DragValid(victim) || Vector3.Distance(GripPoint, VictimPoint(victim)) > 2.6f)
         {
-            // They dodged. Give it back rather than grabbing at empty space.
+            // Gone, or they dodged. Give it back rather than grabbing at empty space.
             EndDrag(null, onDone);
             yield break;
         }
@@ -1318,7 +1318,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
                 continue;
 
             Vector3 support = p.transform.position;
-            if (support.y > _lurkCeiling.y - 0.5f)
+            if (support.y > _lurkCeiling.y - 0.5f || support.y < _lurkFloor.y - 1f)
                 continue;   // Not on the floor under the spot.
 
             Vector3 flat = support - BodyPosition;
@@ -2111,7 +2111,8 @@ public sealed class UpscreamEnhancer : MonoBehaviour
         AddFaceLight();
         ConfigureCombat();
         HimRunner.Run(ConfigureAudio());
-        if (_targetIsLocal)
+        // ResolveTarget may already have built it, when the target was found on its first step.
+        if (_targetIsLocal && _vignette == null)
             BuildVignette();
         // StartCustomScream reads SpawnAsStatue before it is cleared below.
         StartCustomScream();
@@ -3258,7 +3259,9 @@ public sealed class UpscreamEnhancer : MonoBehaviour
     IEnumerator LeaveAfter(float seconds)
     {
         float left = seconds;
-        while (left > 0f)
+        // A drag under way is finished first, so the lurk or departure never steers him while he
+        // holds a player.
+        while (left > 0f || _dragBusy)
         {
             if (this == null || _finished)
                 yield break;

@@ -128,6 +128,13 @@ public class AssetTests
         Bounds legBox = leg.GetComponent<MeshFilter>().sharedMesh.bounds;
         legBox.Expand(0.5f);
         Assert.True(legBox.Contains(leg.transform.InverseTransformPoint(fur.TransformPoint(layer.bounds.center))));
+
+        // Regrown again while the first regrowth is still building: still one coat on the leg.
+        him.RegrowFur();
+        Host.RunFrames(1);
+        him.RegrowFur();
+        host.Run(3f);
+        Assert.Single(leg.GetComponentsInChildren<Transform>(true), t => t.name == "HimFur");
     }
 
     [Fact]

@@ -107,6 +107,17 @@ public class EnemyTests
     }
 
     [Fact]
+    public void Enhancement_ACarrierResolvedOnlyInStartGetsOneDarkening()
+    {
+        var host = Host.Start();
+        EnemyParent parent = Enemies.SpawnEnemy(HuntDirector.FindSetup(), PointIn(host, "Corridor"), Quaternion.identity, false)[0];
+        // As when the carrier was not yet listed at the enhancement: his view id is resolved in Start.
+        parent.gameObject.AddComponent<UpscreamEnhancer>().Initialise(parent, host.Player.photonView.ViewID, null);
+        host.Run(0.5f);
+        Assert.Single(Object.FindObjectsByType<UnityEngine.UI.RawImage>(FindObjectsSortMode.None), i => i.transform.parent.name == "HimDarkness");
+    }
+
+    [Fact]
     public void Enhancement_WithoutTheCeilingAmbushHeLeavesAfterTheHunt()
     {
         var host = Host.Start(new[] { "Diagnostics.DebugHotkeys=true", "Hunt.Duration=10", "Hunt.CeilingAmbush=false" });
@@ -242,6 +253,8 @@ public class EnemyTests
         PhysGrabHinge door = host.Level.Door;
         Assert.True(host.RunUntil(() => Mathf.Abs(door.joint.angle) > 60f, 5f));
         Assert.False(door.broken);
+        // Once thrown, the door is let go of: no motor keeps driving it.
+        Assert.True(host.RunUntil(() => !door.joint.useMotor, 2f));
 
         var ripping = Host.Start(Hunt.Append("Hunt.GrabWhileChasing=false").Append("Hunt.DoorRipChance=1").ToArray());
         ripping.Player.transform.position = PointIn(ripping, "Room A");
@@ -282,10 +295,26 @@ public class EnemyTests
         Assert.True(Vector3.Distance(ceiling, host.Player.transform.position) > 7f);
 
         host.Run(1.6f);
+        // Under the spot but a storey below, a player does not set him off.
+        host.Player.transform.position = Field<Vector3>(him, "_lurkFloor") + new Vector3(1f, -4f, 0f);
+        host.Run(0.5f);
+        Assert.Equal("Hanging", Field<object>(him, "_lurk").ToString());
         host.Player.transform.position = Field<Vector3>(him, "_lurkFloor") + new Vector3(1f, 0f, 0f);
         Assert.True(host.RunUntil(() => Field<object>(him, "_lurk").ToString() == "Hunting", 2f));
         Assert.Contains(NetworkedEvent.Raised, e => e.Name == "Him_Burst");
         Assert.True(host.RunUntil(() => Field<object>(him, "_lurk").ToString() == "Relocating", 30f));
+    }
+
+    [Fact]
+    public void Ceiling_AResetAfterTheCureClearsTheLurker()
+    {
+        var host = Host.Start(new[] { "Diagnostics.DebugHotkeys=true", "Hunt.Duration=10" });
+        UpscreamEnhancer him = Summon(host);
+        // The hunt ends and the cure comes while he is up on a ceiling.
+        Assert.True(host.RunUntil(() => HimRound.Phase == HimPhase.Dormant, 20f));
+        Assert.True(him.Lurking);
+        HimRound.ResetAll("level change");
+        Assert.True(HimRound.CanInfect);
     }
 
     [Fact]

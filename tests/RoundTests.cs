@@ -208,6 +208,9 @@ public class RoundTests
         Assert.True(host.RunUntil(() => HimRound.Phase == HimPhase.Dormant, 25f));
         Assert.Contains(NetworkedEvent.Raised, e => e.Name == "Him_Cure");
         Assert.Equal(new[] { item.name.Replace("Valuable ", "") + " mesh" }, Host.Shows(item));
+        // View 0 is nobody carrying, not someone else.
+        InfectionDirector.SetGlobalTarget(0);
+        Assert.False(HimRound.SomeoneElseIsCarrier);
     }
 
     [Fact]
@@ -230,6 +233,20 @@ public class RoundTests
     }
 
     [Fact]
+    public void Reset_LevelChangeDuringTheAmbientFlickerLeavesTheNewLevelLit()
+    {
+        var host = Host.Start(Quick);
+        Color ambient = RenderSettings.ambientLight;
+        CarryAndLookAway(host, Infect(host));
+        Assert.True(host.RunUntil(() => HimRound.Phase == HimPhase.Arriving, 10f));
+        host.Run(5f);
+
+        RunManager.instance.ChangeLevel(true, false);
+        host.Run(2f);
+        Assert.Equal(ambient, RenderSettings.ambientLight);
+    }
+
+    [Fact]
     public void Reset_SceneLoadEndsTheRound()
     {
         var host = Host.Start(Quick);
@@ -248,6 +265,7 @@ public class RoundTests
     public void Reset_ResetAllRestoresCapturedLightsAndTheDisguise()
     {
         var host = Host.Start(Quick);
+        Color ambient = RenderSettings.ambientLight;
         Transform item = Infect(host);
         SceneLightDirector.CaptureOriginals();
         foreach (PropLight lamp in host.Level.Lamps) lamp.SetIntensity(0f);
@@ -257,6 +275,7 @@ public class RoundTests
 
         HimRound.ResetAll("test");
         host.Run(0.1f);
+        Assert.Equal(ambient, RenderSettings.ambientLight);
         Assert.Equal(4, host.LampsLit);
         Assert.Equal(new[] { item.name.Replace("Valuable ", "") + " mesh" }, Host.Shows(item));
         Assert.True(host.Flashlight.enabled);
