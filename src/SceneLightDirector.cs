@@ -434,17 +434,18 @@ internal static class SceneLightDirector
         StopShutdown();
         HimRunner.Stop(ref _restore);
         HimRunner.Stop(ref Flicker);
-        // Reset so the ApplyAmbient below, and the next one, are not skipped when one already ran
-        // this frame.
-        _lastApplyFrame = -1;
         // The original ambient goes back before the override ends, or the scene keeps the dimmed
-        // colour; only in the scene it was captured in, since a new level brings its own.
+        // colour; only in the scene it was captured in, since a new level brings its own. The
+        // frame mark is cleared first, so an apply made earlier this frame does not skip it.
         if (_overriding && _capturedScene == (int)SceneManager.GetActiveScene().handle)
         {
+            _lastApplyFrame = -1;
             SetAmbientColor(OriginalAmbientColor);
             ApplyAmbient();
         }
         _overriding = false;
+        // Reset so the next ApplyAmbient is not skipped when it comes in the same frame.
+        _lastApplyFrame = -1;
 
         foreach (PropLight l in _lights)
         {
