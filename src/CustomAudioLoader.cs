@@ -2,7 +2,6 @@ using System.Collections;
 using System.IO;
 using System.Reflection;
 using BepInEx;
-using REPO.Him;
 using UnityEngine;
 using UnityEngine.Networking;
 

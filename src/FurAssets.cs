@@ -98,7 +98,7 @@ internal static class FurAssets
             if (File.Exists(next)) return next;
         }
 
-        string pooled = Path.Combine(Paths.PluginPath, BundleFile);
-        return File.Exists(pooled) ? pooled : null;
+        string inPlugins = Path.Combine(Paths.PluginPath, BundleFile);
+        return File.Exists(inPlugins) ? inPlugins : null;
     }
 }

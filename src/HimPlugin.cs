@@ -61,7 +61,7 @@ public class HimPlugin : BaseUnityPlugin
 
         SceneManager.sceneLoaded += OnSceneLoaded;
         StartCoroutine(CustomAudioLoader.LoadScreamAudio("scream"));
-        Logger.LogInfo("Him 1.2.1 loaded.");
+        Logger.LogInfo($"Him {Version} loaded.");
         HimTrace.Write("Awake: finished");
     }
 

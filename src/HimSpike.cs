@@ -21,9 +21,9 @@ internal static class HimSpike
     /// <summary>
     /// Ring buffer; _next is both the next slot to write and the oldest entry.
     /// </summary>
-    private static readonly string[] _marks = new string[32];
-    private static readonly int[] _frames = new int[32];
-    private static readonly float[] _costMs = new float[32];
+    private static readonly string[] _marks = new string[Capacity];
+    private static readonly int[] _frames = new int[Capacity];
+    private static readonly float[] _costMs = new float[Capacity];
     private static int _next;
 
     private static readonly Stopwatch _watch = new Stopwatch();

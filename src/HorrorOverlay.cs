@@ -41,7 +41,7 @@ internal sealed class HorrorOverlay : MonoBehaviour
     /// Coroutine that builds one noise texture per frame, spreading the cost over NoiseFrameCount
     /// frames. Later calls only re-warm the font; the textures are built once.
     /// </summary>
-    internal static System.Collections.IEnumerator Preload()
+    internal static IEnumerator Preload()
     {
         ResolveFont();
         WarmFont();

@@ -347,7 +347,7 @@ internal static class HuntDirector
     }
 
     // Loads the Loom prefab asynchronously before staging, so the dig itself does not load it.
-    internal static System.Collections.IEnumerator StageArrivalAssetsAsync()
+    internal static IEnumerator StageArrivalAssetsAsync()
     {
         if (_stagedHead != null) yield break;
 

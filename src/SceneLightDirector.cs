@@ -65,7 +65,7 @@ internal static class SceneLightDirector
     {
         OriginalAmbientColor = RenderSettings.ambientLight;
         _captured = true;
-        _capturedScene = (int)SceneManager.GetActiveScene().handle;
+        _capturedScene = SceneManager.GetActiveScene().handle;
 
         _lights.Clear();
         _emissions.Clear();
@@ -158,7 +158,7 @@ internal static class SceneLightDirector
     // despair: an erratic flicker of the whole scene, not a gentle breathing
     // pulse. most of the time it stays down near a half-dead glow;
     // occasionally it snaps up for an instant before slamming back down, the
-    // way a tired flourescent tube stutters.
+    // way a tired fluorescent tube stutters.
     internal static IEnumerator AmbientFlicker(float duration)
     {
         float deadline = Time.time + duration;
@@ -437,7 +437,7 @@ internal static class SceneLightDirector
         // The original ambient goes back before the override ends, or the scene keeps the dimmed
         // colour; only in the scene it was captured in, since a new level brings its own. The
         // frame mark is cleared first, so an apply made earlier this frame does not skip it.
-        if (_overriding && _capturedScene == (int)SceneManager.GetActiveScene().handle)
+        if (_overriding && _capturedScene == SceneManager.GetActiveScene().handle)
         {
             _lastApplyFrame = -1;
             SetAmbientColor(OriginalAmbientColor);
