@@ -188,7 +188,7 @@ namespace REPO.Him
                 offset.y = 0f;
                 // Touching colliders are kept only when they lie roughly ahead. A collider whose
                 // closest point is at his centre has no direction and is always kept.
-                if (offset.sqrMagnitude > 0.0001f && Vector3.Dot(offset.normalized, heading) < ThrowPushTime)
+                if (offset.sqrMagnitude > 0.0001f && Vector3.Dot(offset.normalized, heading) < 0.2f)
                 {
                     continue;
                 }
@@ -334,11 +334,11 @@ namespace REPO.Him
                     }
                     // Checked once, after 0.25 s. If the leaf is swinging away from him, it would
                     // push into the hider, so the drive is reversed.
-                    if (!flipped && t > ScanInterval && door.MovingTowards(door.Side(Position)) < 0f)
+                    if (!flipped && t > 0.25f && door.MovingTowards(door.Side(Position)) < 0f)
                     {
                         flipped = true;
                         sign = -sign;
-                        door.Drive(sign * TeaseSpeedDeg, ThrowPushTime);
+                        door.Drive(sign * TeaseSpeedDeg, 0.2f);
                     }
                     if (door.OpenedBy >= TeaseOpenDeg)
                     {
@@ -406,7 +406,7 @@ namespace REPO.Him
             }
 
             Vector3 point = door.Body != null ? door.Body.worldCenterOfMass : Position;
-            HimAudio.PlayAll(point, impact: true, pitch: 1.5f, volume: 0.55f, range: TeaseSpeedDeg);
+            HimAudio.PlayAll(point, impact: true, pitch: 1.5f, volume: 0.55f, range: 40f);
 
             yield return RipOff(door, "the reveal", true);
         }
@@ -469,12 +469,12 @@ namespace REPO.Him
 
             Vector3 toHim = Position - door.Body.worldCenterOfMass;
             toHim.y = 0f;
-            Vector3 away = toHim.sqrMagnitude > 0.0001f ? toHim.normalized : -door.Normal;
-            Vector3 sideways = Vector3.Cross(Vector3.up, away) * (Random.value < 0.5f ? 1f : -1f);
-            // Mostly sideways with some push away from him, so the leaf flies past him rather than
+            Vector3 towardHim = toHim.sqrMagnitude > 0.0001f ? toHim.normalized : -door.Normal;
+            Vector3 sideways = Vector3.Cross(Vector3.up, towardHim) * (Random.value < 0.5f ? 1f : -1f);
+            // Mostly sideways with some push toward him, so the leaf flies past him rather than
             // straight back. Normalised before scaling to a 5.5 impulse plus 1.8 upward and a
             // random spin.
-            Vector3 shove = (away * 0.55f + sideways * 0.85f).normalized;
+            Vector3 shove = (towardHim * 0.55f + sideways * 0.85f).normalized;
             door.Body.AddForce(shove * 5.5f + Vector3.up * 1.8f, ForceMode.Impulse);
             door.Body.AddTorque(Random.onUnitSphere * 6f, ForceMode.Impulse);
 
@@ -535,8 +535,8 @@ namespace REPO.Him
             Vector3 eyes = playerPosition + Vector3.up * 0.9f;
             // A viewpoint 2 m from the hinge anchor on the face opposite the player stands in for
             // his position. The answer is whether the player would count as hiding from that side.
-            Vector3 side = door.Anchor - door.Normal * Mathf.Sign(door.Side(eyes)) * 2f;
-            bool behind = IsHidingBehind(door, playerPosition, side);
+            Vector3 viewpoint = door.Anchor - door.Normal * Mathf.Sign(door.Side(eyes)) * 2f;
+            bool behind = IsHidingBehind(door, playerPosition, viewpoint);
             string mountedOn = hinge.transform.parent != null ? hinge.transform.parent.name : "-";
             return $"{hinge.name} (in {mountedOn}): closed={hinge.closed} angle={joint.angle:F0} limits={limits} "
                  + $"mass={door.Body.mass:F1} springy={hinge.springy} breakForce={joint.breakForce:F0} "
@@ -689,11 +689,11 @@ namespace REPO.Him
                     return;
                 }
                 float inertia = InertiaAboutHinge();
-                float crap = Mathf.Abs(degPerSecond) * Mathf.Deg2Rad / Mathf.Max(accelTime, 0.01f);
+                float angularAccel = Mathf.Abs(degPerSecond) * Mathf.Deg2Rad / Mathf.Max(accelTime, 0.01f);
                 // Torque needed to reach the speed in accelTime, doubled for margin and clamped to
                 // 20..40000. For example, 520 deg/s is 9.08 rad/s; over 0.08 s that is 113.4
                 // rad/s², and with 2 kg·m² of inertia the force is 453.8.
-                float force = Mathf.Clamp(inertia * crap * 2f, 20f, 4e4f);
+                float force = Mathf.Clamp(inertia * angularAccel * 2f, 20f, 4e4f);
                 joint.motor = new JointMotor { targetVelocity = degPerSecond, force = force, freeSpin = false };
                 joint.useMotor = true;
                 Body.WakeUp();
@@ -818,7 +818,7 @@ namespace REPO.Him
                     _useMotor = _joint.useMotor;
                     _motor = _joint.motor;
                     // Break force and torque are made infinite so the strong motor drives below
-                    // cannot snap the joint early; the original limits, motor and motor flag are
+                    // cannot snap the joint early; the original break limits, motor and motor flag are
                     // put back on dispose.
                     _joint.breakForce = float.PositiveInfinity;
                     _joint.breakTorque = float.PositiveInfinity;
