@@ -102,8 +102,8 @@ internal static class InfectionDirector
         // The key changes whenever the level instance or the completed-level count changes; `*`
         // binds before `^`, so after 2 completed levels the instance id is XORed with 3 * 7919 =
         // 23757.
-        int roll = level.GetInstanceID() ^ (RunManager.instance != null ? RunManager.instance.levelsCompleted + 1 : 0) * 7919;
-        if (roll != _rolledFor)
+        int levelKey = level.GetInstanceID() ^ (RunManager.instance != null ? RunManager.instance.levelsCompleted + 1 : 0) * 7919;
+        if (levelKey != _rolledFor)
         {
             // A zero key means nothing has been rolled yet, so the first level never counts toward
             // the pity timer.
@@ -112,7 +112,7 @@ internal static class InfectionDirector
                 // The previous level's outcome is only settled here, once a new key shows up.
                 _dryLevels = _appearedThisLevel ? 0 : _dryLevels + 1;
             }
-            _rolledFor = roll;
+            _rolledFor = levelKey;
             _appearedThisLevel = false;
             // With LevelChance 0.2 and 3 dry levels the chance is 0.2 + 3 * 0.05 = 0.35; the clamp
             // caps a long dry run at 1.
@@ -187,9 +187,9 @@ internal static class InfectionDirector
             return;
         }
 
-        PhotonView viewA = target.GetComponent<PhotonView>();
-        PhotonView viewB = source.GetComponent<PhotonView>();
-        if (viewA == null || viewB == null || viewA.ViewID == 0 || viewB.ViewID == 0)
+        PhotonView targetView = target.GetComponent<PhotonView>();
+        PhotonView sourceView = source.GetComponent<PhotonView>();
+        if (targetView == null || sourceView == null || targetView.ViewID == 0 || sourceView.ViewID == 0)
         {
             HimPlugin.Log.Warning($"[Him] '{target.name}' or '{source.name}' has no network id; skipping this infection.");
             return;
@@ -198,7 +198,7 @@ internal static class InfectionDirector
         // RaiseAll also delivers to the sender, so the host applies the infection through the same
         // handler as clients. The payload order (hidden id, copied id, limit) must match
         // ApplyInfection(int, int, float).
-        HimPlugin.InfectEvent.RaiseEvent(new object[] { viewA.ViewID, viewB.ViewID, limit }, NetworkingEvents.RaiseAll, SendOptions.SendReliable);
+        HimPlugin.InfectEvent.RaiseEvent(new object[] { targetView.ViewID, sourceView.ViewID, limit }, NetworkingEvents.RaiseAll, SendOptions.SendReliable);
     }
 
     /// <summary>Test hook: infects right now, skipping the delay and the level roll. Run it on the host.</summary>
@@ -226,19 +226,19 @@ internal static class InfectionDirector
             // Nullable so the first collider seeds the box; a default Bounds would also enclose
             // the world origin.
             Bounds? merged = null;
-            foreach (Collider hit in cart.GetComponentsInChildren<Collider>())
+            foreach (Collider collider in cart.GetComponentsInChildren<Collider>())
             {
-                if (hit == null || hit.isTrigger)
+                if (collider == null || collider.isTrigger)
                 {
                     continue;
                 }
                 if (!merged.HasValue)
                 {
-                    merged = hit.bounds;
+                    merged = collider.bounds;
                     continue;
                 }
                 Bounds grown = merged.Value;
-                grown.Encapsulate(hit.bounds);
+                grown.Encapsulate(collider.bounds);
                 merged = grown;
             }
             if (!merged.HasValue)
@@ -280,15 +280,15 @@ internal static class InfectionDirector
     /// <summary>Applies an infection by network id, ignoring it if the objects do not resolve.</summary>
     internal static void ApplyInfection(int hideViewId, int copyViewId, float triggerLimit)
     {
-        PhotonView viewA = PhotonNetwork.GetPhotonView(hideViewId);
-        PhotonView viewB = PhotonNetwork.GetPhotonView(copyViewId);
-        if (viewA == null || viewB == null)
+        PhotonView targetView = PhotonNetwork.GetPhotonView(hideViewId);
+        PhotonView sourceView = PhotonNetwork.GetPhotonView(copyViewId);
+        if (targetView == null || sourceView == null)
         {
             HimPlugin.Log.Warning($"[Him] Infection ignored: view {hideViewId} or {copyViewId} is unknown to this client.");
             return;
         }
-        ValuableObject target = viewA.GetComponent<ValuableObject>();
-        ValuableObject source = viewB.GetComponent<ValuableObject>();
+        ValuableObject target = targetView.GetComponent<ValuableObject>();
+        ValuableObject source = sourceView.GetComponent<ValuableObject>();
         if (target == null || source == null)
         {
             HimPlugin.Log.Warning("[Him] Infection ignored: the resolved objects are not valuables.");
@@ -366,13 +366,13 @@ internal static class InfectionDirector
             HimRound.SomeoneElseIsCarrier = false;
             return;
         }
-        int localView = HimUtil.ViewIdOf(SemiFunc.PlayerAvatarLocal());
+        int localViewId = HimUtil.ViewIdOf(SemiFunc.PlayerAvatarLocal());
         // While the local avatar has no view id, SomeoneElseIsCarrier keeps its previous value.
-        if (localView == 0)
+        if (localViewId == 0)
         {
             return;
         }
-        HimRound.SomeoneElseIsCarrier = carrierViewId != 0 && localView != carrierViewId;
+        HimRound.SomeoneElseIsCarrier = carrierViewId != 0 && localViewId != carrierViewId;
     }
 
     // ---------------------------------------------------------------- cure

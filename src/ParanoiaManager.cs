@@ -12,10 +12,6 @@ namespace REPO.Him;
 /// </summary>
 public sealed class ParanoiaManager : MonoBehaviour
 {
-    /// <summary>
-    /// Also used as the lift above the floor for placed sounds and items, and as the gap between
-    /// overlay phrases, so changing it moves those too.
-    /// </summary>
     private const float CheckInterval = 0.2f;
 
     private PlayerAvatar _player = null!;
@@ -342,7 +338,7 @@ public sealed class ParanoiaManager : MonoBehaviour
         }
 
         Vector3 behind = transform.position - transform.forward * UnityEngine.Random.Range(1.5f, 3.5f);
-        _stalkSource.transform.position = behind + Vector3.up * CheckInterval;
+        _stalkSource.transform.position = behind + Vector3.up * 0.2f;
         _stalkSource.pitch = UnityEngine.Random.Range(0.55f, 0.8f);
         // Overrides the 0.55 set at build time.
         _stalkSource.volume = Mathf.Lerp(0.25f, 0.5f, tension);
@@ -398,11 +394,11 @@ public sealed class ParanoiaManager : MonoBehaviour
         if (overlay != null)
         {
             yield return overlay.PlayPhrase("RUN.", 2.5f);
-            yield return new WaitForSeconds(CheckInterval);
+            yield return new WaitForSeconds(0.2f);
             yield return overlay.PlayPhrase("CALL FOR HELP.", 3.5f);
-            yield return new WaitForSeconds(CheckInterval);
+            yield return new WaitForSeconds(0.2f);
             yield return overlay.PlayPhrase("HE CAN HEAR YOU.", 4.5f);
-            yield return new WaitForSeconds(CheckInterval);
+            yield return new WaitForSeconds(0.2f);
             // This phrase stays up until DestroyActive at the end.
             overlay.HoldPhrase("RUN NOW.\nHE IS HERE.");
         }
@@ -532,7 +528,7 @@ public sealed class ParanoiaManager : MonoBehaviour
     {
         ValuableObject? nearest = null;
         ValuableObject? second = null;
-        float nearestDist = float.MaxValue;
+        float nearestSqrDist = float.MaxValue;
 
         foreach (ValuableObject valuable in UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None))
         {
@@ -541,9 +537,9 @@ public sealed class ParanoiaManager : MonoBehaviour
                 continue;
             }
             float d = (valuable.transform.position - transform.position).sqrMagnitude;
-            if (d < nearestDist)
+            if (d < nearestSqrDist)
             {
-                nearestDist = d;
+                nearestSqrDist = d;
                 second = nearest;
                 nearest = valuable;
             }
@@ -561,9 +557,9 @@ public sealed class ParanoiaManager : MonoBehaviour
 
         HimRound.SetPhase(HimPhase.Dormant);
 
-        ValuableObject head = second != null && second != nearest ? second : nearest;
-        InfectionDirector.ForceInfect(nearest, limit: 10f, disguiseAs: head);
-        Teleport(nearest, transform.position + transform.forward * 1.5f + Vector3.up * CheckInterval);
+        ValuableObject lookalike = second != null && second != nearest ? second : nearest;
+        InfectionDirector.ForceInfect(nearest, limit: 10f, disguiseAs: lookalike);
+        Teleport(nearest, transform.position + transform.forward * 1.5f + Vector3.up * 0.2f);
     }
 
     /// <summary>
