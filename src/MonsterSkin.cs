@@ -34,7 +34,7 @@ namespace REPO.Him
         private EnemyHealth _health;
         private List<Renderer> _coat;
 
-        private string _furShaderName = "<none>";
+        private string _furKind = "<none>";
 
         /// <summary>
         /// Hair materials are cached per renderer, so RegrowBristles reuses them instead of copying
@@ -129,7 +129,7 @@ namespace REPO.Him
             var shader = quality >= 2 ? FurAssets.Pick(quality) : null;
             if (shader != null)
             {
-                _furShaderName = shader.name;
+                _furKind = shader.name;
                 foreach (var renderer in coat)
                 {
                     AddFur(renderer, shader, health);
@@ -139,7 +139,7 @@ namespace REPO.Him
             {
                 // This path is reached for quality 1, and for higher qualities when no fur shader
                 // was picked.
-                _furShaderName = "geometry bristles";
+                _furKind = "geometry bristles";
                 foreach (var renderer in coat)
                 {
                     AddBristles(renderer, health);
@@ -335,7 +335,7 @@ namespace REPO.Him
         }
 
         // ----------------------------------------------------------------------
-        // Geometry fur
+        // Shader fur
         // ----------------------------------------------------------------------
 
         // Adds the fur shader as an extra material pass on the renderer.
@@ -505,12 +505,12 @@ namespace REPO.Him
                 : extents.y >= extents.z ? 1
                 : 2;
 
-            var axis = bounds.center[longest];
+            var centre = bounds.center[longest];
             // A centre within 10% of the extent from the origin counts as centred and gets +1.
             // With extents.y 1, a centre.y of -0.05 gives +1 and -0.3 gives -1.
-            var sign = Mathf.Abs(axis) < extents[longest] * 0.1f
+            var sign = Mathf.Abs(centre) < extents[longest] * 0.1f
                 ? 1f
-                : Mathf.Sign(axis);
+                : Mathf.Sign(centre);
 
             var comb = Vector4.zero;
             comb[longest] = sign;
@@ -550,7 +550,7 @@ namespace REPO.Him
         internal void LogDiagnostics()
         {
             var log = HimPlugin.Log;
-            log.Warning($"[Him] Fur: {_furShaderName}");
+            log.Warning($"[Him] Fur: {_furKind}");
             foreach (var slot in _furred)
             {
                 if (slot.Renderer == null)
@@ -630,13 +630,13 @@ namespace REPO.Him
         private readonly struct HairSet
         {
             internal readonly Material Under;
-            internal readonly Material Dark;
+            internal readonly Material Guard;
             internal readonly Material Pale;
 
-            internal HairSet(Material under, Material dark, Material pale)
+            internal HairSet(Material under, Material guard, Material pale)
             {
                 Under = under;
-                Dark = dark;
+                Guard = guard;
                 Pale = pale;
             }
         }
@@ -654,11 +654,11 @@ namespace REPO.Him
 
             // This is the renderer's first material. Apply dresses before adding fur, so it may
             // already be one of this class's chitin copies.
-            var limb = renderer.sharedMaterial;
+            var skin = renderer.sharedMaterial;
             set = new HairSet(
-                HairMaterial(limb, "HimUndercoat (" + renderer.name + ")", UndercoatTint, 0.15f, health),
-                HairMaterial(limb, "HimGuardHair (" + renderer.name + ")", GuardTint, 0.30f, health),
-                HairMaterial(limb, "HimPaleHair (" + renderer.name + ")", PaleTint, 0.45f, health));
+                HairMaterial(skin, "HimUndercoat (" + renderer.name + ")", UndercoatTint, 0.15f, health),
+                HairMaterial(skin, "HimGuardHair (" + renderer.name + ")", GuardTint, 0.30f, health),
+                HairMaterial(skin, "HimPaleHair (" + renderer.name + ")", PaleTint, 0.45f, health));
             _hairSets[renderer] = set;
             return set;
         }
@@ -666,9 +666,9 @@ namespace REPO.Him
         // A copy of the renderer's own material for a hair layer to wear,
         // tinted its own colour, with no rim and no emission.
         private Material HairMaterial(
-            Material limb, string name, Color tint, float smoothness, EnemyHealth? health)
+            Material skin, string name, Color tint, float smoothness, EnemyHealth? health)
         {
-            var material = new Material(limb) { name = name };
+            var material = new Material(skin) { name = name };
             _owned.Add(material);
             if (material.HasProperty(AlbedoColour))
             {
@@ -723,7 +723,7 @@ namespace REPO.Him
                         new SpiderBristles.Layer(
                             hair.Under, spacing * 0.9f, length * 1.0f, 0.070f, 0.9f, 16000),
                         new SpiderBristles.Layer(
-                            hair.Dark, spacing * 2f, length * 1.6f, 0.050f, 0.7f, 4500),
+                            hair.Guard, spacing * 2f, length * 1.6f, 0.050f, 0.7f, 4500),
                         new SpiderBristles.Layer(
                             hair.Pale, spacing * 4f, length * 1.8f, 0.045f, 0.6f, 1500),
                     };
@@ -734,7 +734,7 @@ namespace REPO.Him
                         new SpiderBristles.Layer(
                             hair.Under, spacing, length * 0.55f, 0.090f, 1.1f, 14000),
                         new SpiderBristles.Layer(
-                            hair.Dark, spacing * 2.2f, length, 0.070f, 0.8f, 3500),
+                            hair.Guard, spacing * 2.2f, length, 0.070f, 0.8f, 3500),
                     };
                 default:
                     // Tarantula.
@@ -743,7 +743,7 @@ namespace REPO.Him
                         new SpiderBristles.Layer(
                             hair.Under, spacing * 0.8f, length * 0.45f, 0.100f, 2.6f, 16000),
                         new SpiderBristles.Layer(
-                            hair.Dark, spacing * 3f, length * 1.50f, 0.050f, 0.6f, 3000),
+                            hair.Guard, spacing * 3f, length * 1.50f, 0.050f, 0.6f, 3000),
                         new SpiderBristles.Layer(
                             hair.Pale, spacing * 5f, length * 1.70f, 0.045f, 0.45f, 1400),
                     };

@@ -260,8 +260,8 @@ namespace REPO.Him
                     // Normals take the inverse scale. With scale (2,1,1), the normal of the plane
                     // x + y = 0 becomes (0.5,1,0) before normalizing, which is the normal of the
                     // stretched plane.
-                    Vector3 worldNormal = new(n.x / scale.x, n.y / scale.y, n.z / scale.z);
-                    normals[i] = worldNormal.sqrMagnitude > 1e-12f ? worldNormal.normalized : Vector3.up;
+                    Vector3 scaledNormal = new(n.x / scale.x, n.y / scale.y, n.z / scale.z);
+                    normals[i] = scaledNormal.sqrMagnitude > 1e-12f ? scaledNormal.normalized : Vector3.up;
                 }
 
                 SubMeshDescriptor sub = _mesh.GetSubMesh(0);
@@ -295,13 +295,13 @@ namespace REPO.Him
                 Bounds bounds = _mesh.bounds;
                 Vector3 extents = Vector3.Scale(bounds.extents, scale);
                 // Index of the longest axis after scaling: 0, 1 or 2 for x, y, z.
-                int far = extents.x >= extents.y && extents.x >= extents.z ? 0 : extents.y >= extents.z ? 1 : 2;
+                int longest = extents.x >= extents.y && extents.x >= extents.z ? 0 : extents.y >= extents.z ? 1 : 2;
                 // A centre within 10% of the extent from the origin counts as centred and combs
                 // toward +axis. Extent y 0.5 and centre y -0.3 give side -1. Unscaled bounds
                 // suffice here because the scale is positive on every axis.
-                float side = Mathf.Abs(bounds.center[far]) < bounds.extents[far] * 0.1f ? 1f : Mathf.Sign(bounds.center[far]);
+                float side = Mathf.Abs(bounds.center[longest]) < bounds.extents[longest] * 0.1f ? 1f : Mathf.Sign(bounds.center[longest]);
                 Vector3 comb = Vector3.zero;
-                comb[far] = side;
+                comb[longest] = side;
                 return new Surface(positions, normals, tri, cumulative, total, comb, scale);
             }
 
@@ -342,21 +342,21 @@ namespace REPO.Him
         /// </summary>
         private sealed class LayerBuilder
         {
-            private readonly Surface _s;
+            private readonly Surface _surface;
             private readonly Layer _layer;
             private readonly System.Random _rng;
             private readonly int _count;
             private readonly Vector3[] _verts;
             private readonly Vector3[] _normals;
             private readonly int[] _indices;
-            private int _done;
+            private int _grown;
 
-            internal bool Done => _done >= _count;
-            internal int Remaining => _count - _done;
+            internal bool Done => _grown >= _count;
+            internal int Remaining => _count - _grown;
 
             internal LayerBuilder(Surface surface, Layer layer, System.Random rng)
             {
-                _s = surface; _layer = layer; _rng = rng;
+                _surface = surface; _layer = layer; _rng = rng;
                 // Area over spacing squared, clamped to at least 10 and at most Max. Area 0.02
                 // with spacing 0.005 gives 800 hairs.
                 _count = Mathf.Clamp(Mathf.RoundToInt(surface.Area / (layer.Spacing * layer.Spacing)), 10, layer.Max);
@@ -369,11 +369,11 @@ namespace REPO.Him
 
             internal void Step(int budget)
             {
-                int end = Mathf.Min(_count, _done + budget);
-                while (_done < end)
+                int end = Mathf.Min(_count, _grown + budget);
+                while (_grown < end)
                 {
-                    Grow(_done);
-                    _done++;
+                    Grow(_grown);
+                    _grown++;
                 }
             }
 
@@ -381,7 +381,7 @@ namespace REPO.Him
 
             private void Grow(int i)
             {
-                Surface s = _s;
+                Surface s = _surface;
 
                 // surface sampling: pick a triangle in proportion to its area, then a uniform point inside it
                 int t = Pick(s.Cumulative, R() * s.Area);
@@ -401,7 +401,7 @@ namespace REPO.Him
                 float lean = _layer.Lean * Mathf.Lerp(0.6f, 1.3f, R());
                 // If the comb axis lines up with the normal this is near zero and stays
                 // unnormalized, so the lean adds almost nothing.
-                Vector3 comb = s.Comb - surfaceNormal * Vector3.Dot(s.Comb, surfaceNormal);   // packed into the tangent plane
+                Vector3 comb = s.Comb - surfaceNormal * Vector3.Dot(s.Comb, surfaceNormal);   // projected into the tangent plane
                 if (comb.sqrMagnitude > 1e-6f) comb.Normalize();
                 Vector3 chaos = new(R() * 2f - 1f, R() * 2f - 1f, R() * 2f - 1f);
                 Vector3 dir = (surfaceNormal + comb * lean + chaos * 0.25f).normalized;
@@ -414,7 +414,7 @@ namespace REPO.Him
                 // drawn length.
                 Vector3 tip = root + dir * (length + RootSink);
                 // Ring radius. Length 0.02 with WidthRatio 0.1 gives 0.001.
-                float half = length * _layer.WidthRatio * 0.5f;
+                float radius = length * _layer.WidthRatio * 0.5f;
 
                 // a stable frame around the strand: a and b span the cross-section, dir is the length axis
                 Vector3 a = Vector3.Cross(dir, surfaceNormal);
@@ -434,7 +434,7 @@ namespace REPO.Him
                 for (int k = 0; k < 3; k++)
                 {
                     float angle = phase + k * (Mathf.PI * 2f / 3f);
-                    _verts[baseVertex + k] = root + (a * Mathf.Cos(angle) + b * Mathf.Sin(angle)) * half;
+                    _verts[baseVertex + k] = root + (a * Mathf.Cos(angle) + b * Mathf.Sin(angle)) * radius;
                     _normals[baseVertex + k] = localNormal;
                 }
                 _verts[baseVertex + 3] = tip;
@@ -471,7 +471,7 @@ namespace REPO.Him
                 mesh.RecalculateBounds();
                 // Bounds are computed first; afterwards the CPU copy is gone and the mesh can no
                 // longer be read or edited from script.
-                mesh.UploadMeshData(true);   // read/write is off so we can drop our copy
+                mesh.UploadMeshData(true);   // true drops our copy and turns read/write off
 
                 var go = new GameObject("Layer") { layer = parent.layer };
                 go.transform.SetParent(parent.transform, false);
