@@ -147,8 +147,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
 
         // 2. Take hold. The tumble keeps the player ragdolled, so the physics drag can move them.
         victim.tumble.TumbleSet(true, false, false);
-        // The 1.5 s override covers the hold until DragPhysics starts renewing it every fixed
-        // step.
+        // The 1.5 s override covers the hold until DragPhysics starts renewing it every 0.25 s.
         victim.tumble.TumbleOverrideTime(1.5f);
 
         HimAudio.PlayAll(GripPoint, impact: true, volume: 1.3f, pitch: 0.6f, range: 60f);
@@ -255,10 +254,10 @@ public sealed class UpscreamEnhancer : MonoBehaviour
         Vector3 destination = FindCarryDestination(victim, haulDirection);
 
         // 3. Walk off with them.
-        float t2 = 0f;
+        float carryTime = 0f;
         float stuck = 0f;
         // The carry gives up after 12 s.
-        while (t2 < 12f)
+        while (carryTime < 12f)
         {
             if (!DragValid(victim))
                 break;
@@ -319,7 +318,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
             if ((p - d).sqrMagnitude < 1.4f * 1.4f)
                 break;
 
-            t2 += Time.deltaTime;
+            carryTime += Time.deltaTime;
             yield return null;
         }
 
@@ -378,11 +377,11 @@ public sealed class UpscreamEnhancer : MonoBehaviour
             }
         }
 
-        Vector3 d2 = new Vector3(fallbackDirection.x, 0f, fallbackDirection.z);
-        d2 = d2.sqrMagnitude > 0.01f ? d2.normalized : BodyForwardFlat;
+        Vector3 flatDir = new Vector3(fallbackDirection.x, 0f, fallbackDirection.z);
+        flatDir = flatDir.sqrMagnitude > 0.01f ? flatDir.normalized : BodyForwardFlat;
         // The fallback is 6 m along the haul direction, sampled within 3 m. Failing that, it is
         // his own spot, and the carry ends on its first distance check.
-        if (!NavMesh.SamplePosition(here + d2 * 6f, out NavMeshHit h, 3f, NavMesh.AllAreas))
+        if (!NavMesh.SamplePosition(here + flatDir * 6f, out NavMeshHit h, 3f, NavMesh.AllAreas))
             return here;
         return h.position;
     }
@@ -636,14 +635,14 @@ public sealed class UpscreamEnhancer : MonoBehaviour
 
         // He follows the target's motion plus a correction of 12 per second towards it, so a 0.5 m
         // lag asks for 6 m/s extra. The sum is capped at 12 m/s.
-        Vector3 leadTarget = Vector3.ClampMagnitude(
+        Vector3 wantVelocity = Vector3.ClampMagnitude(
             _holdTargetVelocity + (target - rb.position) * 12f,
             12f);
         // At a 0.02 s step the response is about 0.24, and the change is capped at 100 × dt, which
         // is 2 m/s per step. The hold pulls firmly without popping the ragdoll.
         float response = 1f - Mathf.Exp(-14f * dt);
         Vector3 add = Vector3.ClampMagnitude(
-            (leadTarget - rb.linearVelocity) * response,
+            (wantVelocity - rb.linearVelocity) * response,
             100f * dt);
         rb.AddForce(add, ForceMode.VelocityChange);
 
@@ -895,8 +894,8 @@ public sealed class UpscreamEnhancer : MonoBehaviour
         Vector3 lowerHalf = lowerMesh.bounds.center - lower.position;
         Vector3 footHalf = footMesh.bounds.center - foot.position;
 
-        // Each segment's length is twice the distance from its joint to its mesh centre. The axes
-        // are stored in bone space so they turn with the bone.
+        // The lower and foot lengths are twice the distance from the joint to the mesh centre. The
+        // axes are stored in bone space so they turn with the bone.
         return new Leg
         {
             Upper = upper,
@@ -1353,14 +1352,14 @@ public sealed class UpscreamEnhancer : MonoBehaviour
         if (_body != null && _body.rb != null && !_body.rb.isKinematic)
         {
             // Aimed to reach the victim's head in the fall time, gravity included.
-            Vector3 at = (victim.localCamera != null
+            Vector3 toHead = (victim.localCamera != null
                 ? victim.localCamera.transform.position
                 : victim.transform.position + Vector3.up * 1.5f) - _body.rb.position;
             float fall = 0.45f;
             // Ballistic aim: v = d/t − ½·g·t covers the offset d in time t under gravity. For 3 m
             // down in 0.45 s, v.y = −6.67 + 2.21, about −4.5 m/s. The 16 m/s cap falls short on
             // far targets.
-            Vector3 v = at / fall - 0.5f * Physics.gravity * fall;
+            Vector3 v = toHead / fall - 0.5f * Physics.gravity * fall;
             _body.rb.linearVelocity = Vector3.ClampMagnitude(v, 16f);
         }
 
@@ -1550,7 +1549,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
         {
             // These are the minimum distances to any player per pass: 9 m then 5 m on the route,
             // 14 m then 7 m elsewhere.
-            float need = onRoute ? (pass == 0 ? 9f : 5f) : (pass == 0 ? 14f : 7f);
+            float minPlayerDistance = onRoute ? (pass == 0 ? 9f : 5f) : (pass == 0 ? HideMinDistance : 7f);
 
             foreach (int i in indices)
             {
@@ -1569,14 +1568,14 @@ public sealed class UpscreamEnhancer : MonoBehaviour
                 // at the exact spot. Off the route on the first pass, a point is skipped with a
                 // player within 8.4 m, and a spot is rejected within 14 m. With no living player
                 // the distance is float.MaxValue, which passes.
-                if (near < need * 0.6f)
+                if (near < minPlayerDistance * 0.6f)
                     continue;
 
                 // The first pass also rules out rooms with a living player in them.
                 if (pass == 0 && Occupied(lp.Room))
                     continue;
 
-                if (RandomCeilingIn(lp, need, out floor, out ceiling))
+                if (RandomCeilingIn(lp, minPlayerDistance, out floor, out ceiling))
                 {
                     volume = lp.Room;
                     room = lp.Room != null ? lp.Room.name : lp.name;
@@ -1834,7 +1833,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
             return;
 
         // If he was already up there, he makes himself heard as he drops down to move.
-        bool applied = _lurk == LurkState.Hanging || _lurk == LurkState.Climbing;
+        bool wasUp = _lurk == LurkState.Hanging || _lurk == LurkState.Climbing;
 
         _lurkFloor = floor;
         _lurkCeiling = ceiling;
@@ -1844,7 +1843,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
         _lurkTimer = 0f;
         _lurkVictim = null;
 
-        if (applied)
+        if (wasUp)
             HimAudio.PlayAll(BodyPosition, impact: true, volume: 0.9f, pitch: 0.6f, range: 60f);
     }
 
@@ -1873,11 +1872,11 @@ public sealed class UpscreamEnhancer : MonoBehaviour
         };
         foreach (Vector3 offset in corners)
         {
-            if (!CeilingRay(origin + offset, out RaycastHit other))
+            if (!CeilingRay(origin + offset, out RaycastHit cornerHit))
                 return false;
             // Each corner, 0.45 m out on both axes, must hit within 0.12 m of the centre hit's
             // height.
-            if (Mathf.Abs(other.point.y - hit.point.y) > 0.12f)
+            if (Mathf.Abs(cornerHit.point.y - hit.point.y) > 0.12f)
                 return false;
         }
 
@@ -1981,23 +1980,23 @@ public sealed class UpscreamEnhancer : MonoBehaviour
         if (_lurk == LurkState.None)
             return FinalExtraction ? "lurk: off (last extraction done)" : "lurk: off";
 
-        PlayerAvatar near = PlayerAvatar.instance;
+        PlayerAvatar localPlayer = PlayerAvatar.instance;
         string sight = "-";
-        if (near != null)
+        if (localPlayer != null)
         {
-            Vector3 d = near.transform.position - BodyPosition;
+            Vector3 d = localPlayer.transform.position - BodyPosition;
             d.y = 0f;
-            sight = $"{Vector3.Distance(BodyPosition, near.transform.position):F1} m from you " +
+            sight = $"{Vector3.Distance(BodyPosition, localPlayer.transform.position):F1} m from you " +
                     $"({d.magnitude:F1} m sideways; drops within {DropRadius}), " +
-                    $"sight: " + SightBlocker(BodyPosition - Vector3.up * 0.8f,
-                        near.transform.position + Vector3.up, near);
+                    "sight: " + SightBlocker(BodyPosition - Vector3.up * 0.8f,
+                        localPlayer.transform.position + Vector3.up, localPlayer);
         }
         // BuildRoute rebuilds the shared route list as a side effect.
-        string defer = FinalExtraction
+        string routeNote = FinalExtraction
             ? (_lurkRoomVolume != null && BuildRoute() && RoomOnRoute(_lurkRoomVolume)
                 ? " [on the way back]" : " [NOT on the way back]")
             : "";
-        return $"lurk: {_lurk} in '{_lurkRoom}'{defer}  ceiling y={_lurkCeiling.y:F1} hang y={_lurkHangY:F1} " +
+        return $"lurk: {_lurk} in '{_lurkRoom}'{routeNote}  ceiling y={_lurkCeiling.y:F1} hang y={_lurkHangY:F1} " +
                $"body y={BodyPosition.y:F1}  {sight}  victim={(_lurkVictim != null ? _lurkVictim.playerName : "-")}  " +
                $"hits={_hitsLanded}";
     }
@@ -2044,7 +2043,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
     Quaternion _jawRest = Quaternion.identity;
     float _skinRetryTimer;
     int _skinRetries;
-    float _fuzzGateTimer;
+    float _furGateTimer;
     AudioSource _screamSource;
     GameObject _vignette;
     DoorBreacher _doors;
@@ -2192,17 +2191,17 @@ public sealed class UpscreamEnhancer : MonoBehaviour
     /// <summary>Keeps the parent from despawning him for as long as he is here.</summary>
     IEnumerator KeepSpawned()
     {
-        float guard = 0f;
+        float waited = 0f;
         // For up to 10 s he waits for the parent to report spawned, holding off its despawn timer
         // meanwhile.
-        while (guard < 10f)
+        while (waited < 10f)
         {
             if (this == null || _finished || _parent == null)
                 yield break;
             if (_parent.Spawned)
                 break;
             _parent.DespawnedTimer = 0f;
-            guard += Time.deltaTime;
+            waited += Time.deltaTime;
             yield return null;
         }
 
@@ -2263,7 +2262,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
     {
         if (_skin.Applied)
         {
-            GateFuzz();
+            GateFur();
             return;
         }
 
@@ -2282,12 +2281,12 @@ public sealed class UpscreamEnhancer : MonoBehaviour
     }
 
     /// <summary>Fur only when the camera is within 20 m, and never for the player he is holding.</summary>
-    void GateFuzz()
+    void GateFur()
     {
-        _fuzzGateTimer -= Time.deltaTime;
-        if (_fuzzGateTimer > 0f)
+        _furGateTimer -= Time.deltaTime;
+        if (_furGateTimer > 0f)
             return;
-        _fuzzGateTimer = 0.5f;
+        _furGateTimer = 0.5f;
 
         Camera cam = Camera.main;
         if (cam == null)
@@ -2551,7 +2550,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
     const float LoopGain = 0.8f;
 
     float _screamLevel;
-    bool _ceilingSeen;
+    bool _hungFromCeiling;
     float _burstStart;
     float _screamIntroUntil = -1f;
     float _burstUntil = -1f;
@@ -2581,9 +2580,8 @@ public sealed class UpscreamEnhancer : MonoBehaviour
 
         if (!SpawnAsStatue)
         {
-            AudioClip clip = _screamSource.clip;
             // The intro lasts one full clip; until it ends, the tail burst is skipped.
-            _screamIntroUntil = Time.time + clip.length;
+            _screamIntroUntil = Time.time + _screamSource.clip.length;
             _screamLevel = 1f;
             _screamSource.pitch = 1f;
             // The intro is fully 2D in the head of the player he came for, and partly spatial for
@@ -2681,7 +2679,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
         // This latches. Once he has hung upside down, the loop stays silent for good; bursts still
         // play because they are handled first.
         if (_body != null && _body.transform.up.y < -0.6f)
-            _ceilingSeen = true;
+            _hungFromCeiling = true;
 
         if (_burstUntil > 0f)
         {
@@ -2689,7 +2687,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
             return;
         }
 
-        if (_ceilingSeen)
+        if (_hungFromCeiling)
         {
             if (_screamSource.isPlaying)
                 _screamSource.Pause();
@@ -2698,7 +2696,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
             return;
         }
 
-        float target = 0f;
+        float targetLevel = 0f;
         float targetPitch = 0.85f;
         bool live = _parent != null && _parent.Spawned && _body != null;
         // Tipped more than about 78° from upright, he does not scream.
@@ -2708,9 +2706,9 @@ public sealed class UpscreamEnhancer : MonoBehaviour
         {
             EnemyUpscream.State state = _upscream.currentState;
             if (state == EnemyUpscream.State.PlayerNotice)
-                target = 0.7f;
+                targetLevel = 0.7f;
             else if (state == EnemyUpscream.State.GoToPlayer || state == EnemyUpscream.State.Attack)
-                target = 1f;
+                targetLevel = 1f;
         }
 
         if (live && _grabVisualVictim != null)
@@ -2718,19 +2716,19 @@ public sealed class UpscreamEnhancer : MonoBehaviour
             // Full and high as he takes hold, then a lower, quieter scream while he carries.
             if (Time.time - _grabVisualSince < 1.8f)
             {
-                target = 1f;
+                targetLevel = 1f;
                 targetPitch = 0.9f;
             }
             else
             {
-                target = Mathf.Max(target, 0.55f);
+                targetLevel = Mathf.Max(targetLevel, 0.55f);
                 targetPitch = 0.7f;
             }
         }
 
         float dt = Time.deltaTime;
         // The level rises at 6 per second and falls at 0.7, so a full fade-out takes about 1.4 s.
-        _screamLevel = Mathf.MoveTowards(_screamLevel, target, dt * (target > _screamLevel ? 6f : 0.7f));
+        _screamLevel = Mathf.MoveTowards(_screamLevel, targetLevel, dt * (targetLevel > _screamLevel ? 6f : 0.7f));
         // The pitch glides at 0.5 per second.
         _screamSource.pitch = Mathf.MoveTowards(_screamSource.pitch, targetPitch, dt * 0.5f);
 
@@ -2739,7 +2737,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
 
         if (_screamLevel <= 0.001f)
         {
-            // Pause, so it resumes where he stopped rather than starting the clip over.
+            // Paused while silent; the restart below picks a random point in the clip.
             if (_screamSource.isPlaying)
                 _screamSource.Pause();
             _screamSource.volume = 0f;
@@ -3090,7 +3088,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
     }
 
     /// <summary>A reachable navmesh point away from the player, trying far distances first and
-    /// angles closest to straight away first.</summary>
+    /// angles off to the side before straight away.</summary>
     static Vector3 FindRetreatPoint(Vector3 from, Vector3 playerPosition)
     {
         Vector3 away = from - playerPosition;
@@ -3099,8 +3097,8 @@ public sealed class UpscreamEnhancer : MonoBehaviour
             away = UnityEngine.Random.insideUnitSphere;
         away.Normalize();
 
-        // Far distances are tried first, and at each distance the angles nearest to straight away
-        // come first. The first complete path wins.
+        // Far distances are tried first, and at each distance 45° and then 90° to either side come
+        // before straight away and then behind. The first complete path wins.
         float[] angles = { 45f, -45f, 90f, -90f, 0f, 135f, -135f, 180f };
         float[] distances = { 35f, 25f, 18f, 12f };
         NavMeshPath path = new NavMeshPath();
@@ -3220,7 +3218,7 @@ public sealed class UpscreamEnhancer : MonoBehaviour
         // gets 400 (8 m/s).
         pick.AddForce(push.normalized * Mathf.Clamp(pick.mass * 12f, 20f, 400f), ForceMode.Impulse);
 
-        // After 6 pushes on the same object, the count starts over.
+        // After 7 pushes on the same object, the count starts over.
         if (_shoveAttempts > 6)
         {
             _lastShoved = null;
