@@ -261,7 +261,7 @@ internal static class HuntDirector
 
         if (_stagedHead != null)
         {
-            HimDiag.Note($"head '{_stagedHead.name}' dug at buzzer timing (settled head sequence, {(_cachedLoomPrefab != null ? _cachedLoomPrefab.name : "?")})");
+            HimDiag.Note($"head '{_stagedHead.name}' staged from {(_cachedLoomPrefab != null ? _cachedLoomPrefab.name : "?")}");
         }
     }
 
